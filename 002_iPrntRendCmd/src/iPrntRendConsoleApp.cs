@@ -316,7 +316,7 @@ namespace iPrntRendCmd
             {
                 if (args.Length == 1)
                 {
-                    Console.WriteLine(resources.GetString("rendererversion") + Global.RENDERER_VERSION);
+                    Console.WriteLine(resources.GetString("rendererversion") + Global.RendererConsts.RENDERER_VERSION);
                     return 0;
                 }
                 else return -1;
@@ -797,7 +797,7 @@ namespace iPrntRendCmd
                         }
 
                         RegistryKey RegistryInfo = Registry.LocalMachine;
-                        if (RegistryInfo.OpenSubKey(Global.RegistryAppPath, true) == null)
+                        if (RegistryInfo.OpenSubKey(Global.RendererConsts.RENDERER_REGISTRY_KEY, true) == null)
                         {
                             Global.VERSION_INSTALLED_OLDER_THAN_2_0 = 1;
                         }
@@ -856,12 +856,12 @@ namespace iPrntRendCmd
                         rendererObj.rebuildPersistentList();
 
                         //update the reg entry with the version.
-                        if (RegistryInfo.CreateSubKey(Global.RegistryAppPath) != null)
+                        if (RegistryInfo.CreateSubKey(Global.RendererConsts.RENDERER_REGISTRY_KEY) != null)
                         {
-                            RegistryInfo = RegistryInfo.OpenSubKey(Global.RegistryAppPath, true);
+                            RegistryInfo = RegistryInfo.OpenSubKey(Global.RendererConsts.RENDERER_REGISTRY_KEY, true);
                             if (RegistryInfo != null)
                             {
-                                RegistryInfo.SetValue("CurrentVersion", Global.RENDERER_VERSION.ToString(),
+                                RegistryInfo.SetValue("CurrentVersion", Global.RendererConsts.RENDERER_VERSION.ToString(),
                                                       RegistryValueKind.String);
                             }
                         }
@@ -885,7 +885,7 @@ namespace iPrntRendCmd
                         {
                             CredentialUtil.SafeTokenHandle safeTokenHandle = null;
 
-                            if (credential.AuthenticateCredentials(userCredentials, ref safeTokenHandle))
+                            if (credential.AuthenticateCredentials(userCredentials, out safeTokenHandle))
                             {
                                 try
                                 {
@@ -974,10 +974,10 @@ namespace iPrntRendCmd
             else if (args[0].Equals("-rc") || args[0].Equals("--renderercleanup"))
             {
                
-                IRendererLogExt.LogConsole(log, LogLevel.INFO, "Renderer cleanup started...");
+                IRendererLogExt.LogConsole(log, LogLevel.LOG_INFO, "Renderer cleanup started...");
                 if (!checkUserRight())
                 {
-                    IRendererLogExt.LogConsole(log, LogLevel.ERROR, "User does not have Admin Rights. Exiting cleanup.");
+                    IRendererLogExt.LogConsole(log, LogLevel.LOG_ERROR, "User does not have Admin Rights. Exiting cleanup.");
                     NativeMethods.MessageBox(IntPtr.Zero, "User does not have Admin Rights", "QuabeVex iPrint Renderer", 0);
                     return 1;
                 }
@@ -985,7 +985,7 @@ namespace iPrntRendCmd
                 {
                     if(InstallUtil.UninstallCleanup() == (int)RetCode.RETCODE_SUCCESS)
                     {
-                       IRendererLogExt.LogConsole(log, LogLevel.INFO, "Renderer cleanup completed.");
+                       IRendererLogExt.LogConsole(log, LogLevel.LOG_INFO, "Renderer cleanup completed.");
                     }
                    return 0;
                 }

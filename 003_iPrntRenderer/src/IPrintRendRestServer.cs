@@ -33,7 +33,7 @@ namespace iPrntRenderer
             WebHttpBinding binding = new WebHttpBinding();
             if (obj.secureServer != null && (bool)obj.secureServer) // Secure Mode
             {
-                Uri baseAddress1 = new Uri(string.Format("http://{0}:{1}/msr/", Dns.GetHostEntry("").HostName, defaultPort));
+                Uri baseAddress1 = new Uri(string.Format("http://{0}:{1}/msr/", Dns.GetHostEntry(Dns.GetHostName()).HostName, defaultPort));
                 iPrintRendHost.AddServiceEndpoint(typeof(IIPrintRendServerMetaData), binding, baseAddress1);
 
                 string serverCertificateSubject = obj.serverCertificateSubject;
@@ -43,7 +43,7 @@ namespace iPrntRenderer
                     serverCertificateSubject = obj.serverCertificateSubject;
                 }
 
-                urlString = string.Format("https://{0}:{1}/msr/", Dns.GetHostEntry("").HostName, port);
+                urlString = string.Format("https://{0}:{1}/msr/", Dns.GetHostEntry(Dns.GetHostName()).HostName, port);
                 Uri baseAddress = new Uri(urlString);
                 WebHttpBinding bindingSSL = new WebHttpBinding();
                 bindingSSL.Security.Mode = WebHttpSecurityMode.Transport;
@@ -60,17 +60,17 @@ namespace iPrntRenderer
                 // determine if internally running through non-secure or falling back to unsecure
                 if (port == defaultPort)
                 {
-                    urlString = string.Format("http://{0}:{1}/msr/", Dns.GetHostEntry("").HostName, port);
+                    urlString = string.Format("http://{0}:{1}/msr/", Dns.GetHostEntry(Dns.GetHostName()).HostName, port);
                     Uri baseAddress = new Uri(urlString);
                     iPrintRendHost.AddServiceEndpoint(typeof(IIPrintRendServer), binding, baseAddress);
                 }
                 else
                 {
-                    urlString = string.Format("http://{0}:{1}/msr/", Dns.GetHostEntry("").HostName, port);
+                    urlString = string.Format("http://{0}:{1}/msr/", Dns.GetHostEntry(Dns.GetHostName()).HostName, port);
                     Uri baseAddress0 = new Uri(urlString);
                     iPrintRendHost.AddServiceEndpoint(typeof(IIPrintRendServer), binding, baseAddress0);
                     WebHttpBinding bindingMetaData = new WebHttpBinding();
-                    Uri baseAddressMeta = new Uri(string.Format("http://{0}:{1}/msr/", Dns.GetHostEntry("").HostName, defaultPort));
+                    Uri baseAddressMeta = new Uri(string.Format("http://{0}:{1}/msr/", Dns.GetHostEntry(Dns.GetHostName()).HostName, defaultPort));
                     iPrintRendHost.AddServiceEndpoint(typeof(IIPrintRendServerMetaData), bindingMetaData, baseAddressMeta);
                 }
             }

@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 
 namespace iPrntRenderer
 {
-    public class MyException
+    public partial class MyException
     {
         private static IRendererLog log = RendererLogManager.GetLogger(typeof(MyException));
         /// <summary>

@@ -1,0 +1,4 @@
+namespace iPrntRenderer
+{
+    public enum RendererState { PRE_CREATION, ACTIVE, INACTIVE };
+}

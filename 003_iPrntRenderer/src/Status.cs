@@ -1,0 +1,10 @@
+using System;
+
+namespace iPrntRenderer
+{
+    public class Status
+    {
+        public int errorCode { get; set; }
+        public String errorDesc { get; set; }
+    }
+}
