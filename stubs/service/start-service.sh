@@ -2,11 +2,11 @@
 # Stand-in for the Windows service control manager's part of a run here (this machine has none):
 # records the logon account the service was configured with, as `iPrntRendCmd -c` does on Windows,
 # then starts the rendering service under mono-service.
-# Usage: start-service.sh [account (default .\$USER)] [workdir (default ./run)] [service exe]
+# Usage: start-service.sh [account (default .\<current user>)] [workdir (default ./run)] [service exe]
 # Stop it with: kill $(cat <workdir>/iPrntRendSrv.lock)
 set -e
 ROOT=$(cd "$(dirname "$0")/../.." && pwd)
-ACCOUNT=${1:-".\\$USER"}
+ACCOUNT=${1:-".\\$(id -un)"}
 WORKDIR=$(mkdir -p "${2:-./run}" && cd "${2:-./run}" && pwd)
 EXE=$(realpath "${3:-$ROOT/001_iPrintRenderingService/bin/Debug/net48/iPrintRenderingService.exe}")
 
