@@ -53,7 +53,13 @@ namespace iPrntRenderer.Tests
             string line = standIn.StandardOutput.ReadLine();
             Assert.True(line != null && line.StartsWith("listening"), "the stand-in server did not start: " + line);
             TrustStandIn();
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) => { try { standIn.Kill(); } catch (Exception) { } };
+            EventHandler cleanup = (sender, e) =>
+            {
+                try { standIn.Kill(); standIn.WaitForExit(5000); } catch (Exception) { }
+                try { Environment.CurrentDirectory = Path.GetTempPath(); Directory.Delete(WorkDir, true); } catch (Exception) { }
+            };
+            AppDomain.CurrentDomain.DomainUnload += cleanup;
+            AppDomain.CurrentDomain.ProcessExit += cleanup;
         }
 
         public static string StandInState

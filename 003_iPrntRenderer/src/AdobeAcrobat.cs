@@ -43,60 +43,11 @@ namespace iPrntRenderer
 
         public int renderDoc(string docFileNameWithPath, PrintOptions po, string destinationFilePath, ref Global.ConversionState conversionState)
         {
-            int retVal = 0;
-            conversionState = Global.ConversionState.APP_STARTING;
-            if (!File.Exists(docFileNameWithPath))
-            {
-                log.Error("renderDoc(): the document {0} does not exist.", docFileNameWithPath);
-                conversionState = Global.ConversionState.CONV_DONE;
-                return Global.GlobalErrors.CONVERTER_JOBFILE_OPEN_ERROR;
-            }
-
-            if (!new PrinterSettings().ChangePrinterSetting(po.rendererPrinter, po))
-            {
-                retVal = Global.GlobalErrors.CONVERTER_PRINTING_OPTIONS_ERROR;
-                log.Error("renderDoc(): FAILED to change the printer settings.");
-            }
-
-            try
-            {
-                File.Delete(Global.defaultPrinterFileName);
-                PrinterNotify notifier = new PrinterNotify(po.rendererPrinter);
-
-                ProcessStartInfo startInfo = new ProcessStartInfo(getAppPath(), "/t \"" + docFileNameWithPath + "\" \"" + po.rendererPrinter + "\"");
-                startInfo.UseShellExecute = false;
-                startInfo.CreateNoWindow = true;
-                log.Info("renderDoc(): printing {0} to {1} with Acrobat.", docFileNameWithPath, po.rendererPrinter);
-                int notifyResult;
-                using (Process acrobat = Process.Start(startInfo))
-                {
-                    conversionState = Global.ConversionState.CONV_STARTED;
-                    log.Debug("renderDoc(): Acrobat started, waiting for the job to end.");
-                    conversionState = Global.ConversionState.CONVERTING;
-                    notifyResult = notifier.NotifyJobEnd();
-                }
-
-                if (notifyResult != 0)
-                {
-                    log.Error("renderDoc(): Failed to get proper notifications, marking the job for retry later on.");
-                    retVal = Global.GlobalErrors.CONVERTER_RENDERING_ERROR_RETRY;
-                }
-                else
-                {
-                    int moved = PrinterNotify.MovePrintedFile(destinationFilePath);
-                    if (moved != 0)
-                        retVal = moved;
-                }
-            }
-            catch (Exception e)
-            {
-                log.Error("renderDoc(): failed to print {0} with Acrobat.", docFileNameWithPath);
-                MyException.DumpException(e);
-                retVal = Global.GlobalErrors.CONVERTER_RENDERING_ERROR;
-            }
-
+            ProcessStartInfo startInfo = new ProcessStartInfo(getAppPath(), "/t \"" + docFileNameWithPath + "\" \"" + po.rendererPrinter + "\"");
+            startInfo.UseShellExecute = false;
+            startInfo.CreateNoWindow = true;
+            int retVal = PrinterNotify.PrintToFile(docFileNameWithPath, po, destinationFilePath, ref conversionState, () => Process.Start(startInfo).Dispose());
             shutdownApplication();
-            conversionState = Global.ConversionState.CONV_DONE;
             return retVal;
         }
     }

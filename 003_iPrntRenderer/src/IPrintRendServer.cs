@@ -130,6 +130,8 @@ namespace iPrntRenderer
                     credUtil.CloseImpersonationContext(impersonationContext);
                 }
             }
+            else
+                resultStatus.errorCode = Global.GlobalErrors.SERVICE_REGISTRATION_AUTHENTICATION_FAILED;
             return resultStatus;
         }
 

@@ -2,7 +2,7 @@
  * Watches a printer's queue for the job an application prints to it. Created before the
  * application prints; NotifyJobEnd then waits until the spooler deletes a job from the queue,
  * which is when the job has been printed to the printer's port. The renderer's printers print
- * into the file port Global.defaultPrinterFileName, and MovePrintedFile moves what they wrote.
+ * into the file port Global.defaultPrinterFileName, and PrintToFile moves what they wrote.
  */
 using System;
 using System.Diagnostics;
@@ -108,28 +108,61 @@ namespace iPrntRenderer
         }
 
         /// <summary>
-        /// Moves the file the renderer printer wrote (Global.defaultPrinterFileName) to
-        /// destinationFilePath. Returns 0 or CONVERTER_OUTPUTFILE_WRITE_ERROR.
+        /// Prints a document through the renderer printer: applies the print options to it, runs print
+        /// (which sends the document to the printer), waits for the spooler to end the job and moves the
+        /// file the printer wrote (Global.defaultPrinterFileName) to destinationFilePath. Returns 0 or a
+        /// converter error code of Global.GlobalErrors.
         /// </summary>
-        public static int MovePrintedFile(string destinationFilePath)
+        public static int PrintToFile(string docFileNameWithPath, PrintOptions po, string destinationFilePath, ref Global.ConversionState conversionState, Action print)
         {
+            int retVal = 0;
+            conversionState = Global.ConversionState.APP_STARTING;
+            if (!File.Exists(docFileNameWithPath))
+            {
+                log.Error("PrintToFile(): the document {0} does not exist.", docFileNameWithPath);
+                conversionState = Global.ConversionState.CONV_DONE;
+                return Global.GlobalErrors.CONVERTER_JOBFILE_OPEN_ERROR;
+            }
+
+            if (!new PrinterSettings().ChangePrinterSetting(po.rendererPrinter, po))
+            {
+                retVal = Global.GlobalErrors.CONVERTER_PRINTING_OPTIONS_ERROR;
+                log.Error("PrintToFile(): FAILED to change the printer settings.");
+            }
+
             try
             {
-                if (!File.Exists(Global.defaultPrinterFileName))
+                File.Delete(Global.defaultPrinterFileName);
+                PrinterNotify notifier = new PrinterNotify(po.rendererPrinter);
+                log.Info("PrintToFile(): printing {0} to {1}.", docFileNameWithPath, po.rendererPrinter);
+                conversionState = Global.ConversionState.CONV_STARTED;
+                print();
+                conversionState = Global.ConversionState.CONVERTING;
+                if (notifier.NotifyJobEnd() != 0)
                 {
-                    log.Error("MovePrintedFile(): the printer wrote no file {0}.", Global.defaultPrinterFileName);
-                    return Global.GlobalErrors.CONVERTER_OUTPUTFILE_WRITE_ERROR;
+                    log.Error("PrintToFile(): Failed to get proper notifications, marking the job for retry later on.");
+                    retVal = Global.GlobalErrors.CONVERTER_RENDERING_ERROR_RETRY;
                 }
-                File.Delete(destinationFilePath);
-                File.Move(Global.defaultPrinterFileName, destinationFilePath);
-                return 0;
+                else if (!File.Exists(Global.defaultPrinterFileName))
+                {
+                    log.Error("PrintToFile(): the printer wrote no file {0}.", Global.defaultPrinterFileName);
+                    retVal = Global.GlobalErrors.CONVERTER_OUTPUTFILE_WRITE_ERROR;
+                }
+                else
+                {
+                    File.Delete(destinationFilePath);
+                    File.Move(Global.defaultPrinterFileName, destinationFilePath);
+                }
             }
             catch (Exception e)
             {
-                log.Error("MovePrintedFile(): failed to move {0} to {1}.", Global.defaultPrinterFileName, destinationFilePath);
+                log.Error("PrintToFile(): failed to print {0}.", docFileNameWithPath);
                 MyException.DumpException(e);
-                return Global.GlobalErrors.CONVERTER_OUTPUTFILE_WRITE_ERROR;
+                retVal = Global.GlobalErrors.CONVERTER_RENDERING_ERROR;
             }
+
+            conversionState = Global.ConversionState.CONV_DONE;
+            return retVal;
         }
 
         private void close()
