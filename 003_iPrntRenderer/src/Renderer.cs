@@ -216,7 +216,6 @@ namespace iPrntRenderer
             rendererName = name;
             restServerPort = port;
             ProxyRenderer request = describeRenderer(new ProxyRenderer(true));
-            request.errorCode = 0;
             request.authKey = authKey;
             request.defaultDriver = defaultDriver;
             request.securePrinterUserCredentials = credentials;
