@@ -40,7 +40,7 @@ namespace iPrntRenderer.Tests
 
             string standInDir = Path.Combine(RepoRoot, "stubs", "mobileserver");
             File.WriteAllText(StandInSettings, File.ReadAllText(Path.Combine(standInDir, "settings.json"))
-                .Replace("\"port\": 9443", "\"port\": " + ServerPort)
+                .Replace("\"port\": 443", "\"port\": " + ServerPort)
                 .Replace("\"driversDir\": \"drivers\"", "\"driversDir\": \"" + Path.Combine(standInDir, "drivers") + "\""));
             standIn = Process.Start(new ProcessStartInfo("python3", Quote(Path.Combine(standInDir, "mobileserver.py")) + " serve" + StandInOptions)
             {

@@ -2,12 +2,13 @@
 """Stand-in for the mobile print server that the renderer pairs with (the real one is a server that
 commands other machines; it is not rebuilt here). Python 3, standard library only, plus the `openssl` tool.
 
-It is an HTTPS server (host/port from settings.json, default 127.0.0.1:9443) that answers the renderer's REST
+It is an HTTPS server (host/port from settings.json, default 127.0.0.1 on the standard port 443) that answers the renderer's REST
 client with real state, kept in memory and saved as state.json in the state directory (settings "stateDir",
 relative to settings.json, default state/ next to this file; or --state DIR). Job files (jobs/), uploads
 (uploads/) and the server certificate (key.pem, cert.pem and its DER copy cert.cer, made at start when missing) live there too.
 
-Protocol (JSON member names are case-sensitive; server address strings are "host:port"; every application
+Protocol (JSON member names are case-sensitive; the server's address is its host alone on port 443, as a real
+server's is, so that the renderer finds its pairing by the caller's address; on any other port "host:port"; every application
 answer is HTTP 200 with "errorCode" (0 = ok) and "errorDesc"; malformed JSON -> HTTP 400; unknown path -> 404).
 Error codes: 5001 invalid auth key, 5003 unknown renderer id, 61 no job waiting, 64 unknown job.
   POST   /iprint/renderer                 register ProxyRenderer {"authKey",...} -> {"rendererID","serverDns","serverVersion"};
@@ -35,7 +36,7 @@ Run (every command accepts --settings FILE and --state DIR):
   mobileserver.py state                         state as JSON (from the running server, else from the state file)
   mobileserver.py pair RENDERER_HOST[:PORT] [--key KEY] [--name NAME] [--driver NAME]
   mobileserver.py add-job FILE [--format F] [--printer ID] [--pages R] [--copies N] [--media N] [--landscape] [--mono] [--duplex]
-  mobileserver.py set-dns ADDRESS               heartbeats announce ADDRESS from now on ("" = the server's own host:port)
+  mobileserver.py set-dns ADDRESS               heartbeats announce ADDRESS from now on ("" = the server's own address)
   mobileserver.py add-printer ID IP [--driver NAME]
 add-job, set-dns and add-printer talk to the running server; when it is down they apply the same change to the state file.
 """
@@ -66,8 +67,8 @@ class Config:
             self.s = json.load(f)
         base = os.path.dirname(os.path.abspath(path))
         self.host = self.s.get("host", "127.0.0.1")
-        self.port = int(self.s.get("port", 9443))
-        self.address = "%s:%d" % (self.host, self.port)
+        self.port = int(self.s.get("port", 443))
+        self.address = self.host if self.port == 443 else "%s:%d" % (self.host, self.port)
         self.state_dir = os.path.abspath(args.state or os.path.join(base, self.s.get("stateDir", "state")))
         self.drivers_dir = os.path.join(base, self.s.get("driversDir", "drivers"))
         self.keys = self.s.get("authKeys", ["stand-in-key"])
