@@ -54,8 +54,12 @@ namespace iPrntRendCmd
 
                         //remove the iPrint Renderer registry entries
                         Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine;
-                        if (null != rk.OpenSubKey("Software\\\\Novell iPrint Renderer\\\\", true))
+                        Microsoft.Win32.RegistryKey rendererKey = rk.OpenSubKey("Software\\\\Novell iPrint Renderer\\\\", true);
+                        if (null != rendererKey)
+                        {
+                           rendererKey.Close();
                            rk.DeleteSubKeyTree("Software\\\\Novell iPrint Renderer\\\\");
+                        }
 
                     }
                 }

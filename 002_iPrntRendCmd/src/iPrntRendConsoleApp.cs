@@ -375,8 +375,6 @@ namespace iPrntRendCmd
                     
                     if (retUnreg != 0 && retUnreg != 5016)
                     {
-                        unregisterLocally = true;
-                       
                         Console.WriteLine(resources.GetString("unregisterfailed") + " {0} Error code: {1}", args[1], retUnreg);
                         checkErrorCode(retUnreg);
                         Console.WriteLine(resources.GetString("Confirmunregisterrendererlocally"));
@@ -384,6 +382,7 @@ namespace iPrntRendCmd
                         if (strMsg != null && (strMsg.ToLower().Equals(resources.GetString("yesOption")) ||
                             (strMsg.ToLower().Equals(resources.GetString("yesOptionInShort")))))
                         {
+                            unregisterLocally = true;
                             retUnreg = rendererObj.UnRegisterMeLocally(args[1]);
                         }
                         log.Debug("ProcessArguments : Renderer Unregisteration Failed", new object[] { });
@@ -479,6 +478,11 @@ namespace iPrntRendCmd
                             }
 
                            
+                        }
+                        else
+                        {
+                            Console.WriteLine(resources.GetString("stopfailed") + retRes);
+                            return 1;
                         }
                     }
                     catch (Exception e)
@@ -677,7 +681,7 @@ namespace iPrntRendCmd
                     {
                         Console.WriteLine(resources.GetString("confirmReconfigMsg"));
 
-                        string strReConf = Console.ReadLine();
+                        string strReConf = Console.ReadLine() ?? string.Empty;
                         if (strReConf.ToLower().Equals(resources.GetString("yesOption")) || (strReConf.ToLower().Equals(resources.GetString("yesOptionInShort"))))
                         {
                             bReconfigure = true;
@@ -705,7 +709,7 @@ namespace iPrntRendCmd
                         Console.WriteLine("\n" + resources.GetString("msgNonSecureModeAlert") + "\n");
 
                         Console.Write(resources.GetString("msgOptionConfigureOnSsl"));
-                        string strChoice = Console.ReadLine();
+                        string strChoice = Console.ReadLine() ?? string.Empty;
 
                         bool secure = false;
                         if (strChoice.ToLower().Equals(resources.GetString("yesOption")) || (strChoice.ToLower().Equals(resources.GetString("yesOptionInShort"))))
@@ -720,7 +724,7 @@ namespace iPrntRendCmd
                             {
                                 Console.WriteLine(resources.GetString("msgCertAlreadyInstalled"));
                                 strChoice = string.Empty;
-                                strChoice = Console.ReadLine();
+                                strChoice = Console.ReadLine() ?? string.Empty;
                                 if (strChoice.ToLower().Equals(resources.GetString("yesOption")) || (strChoice.ToLower().Equals(resources.GetString("yesOptionInShort"))))
                                 {
                                     isSecureConfigModifiable = true;
@@ -797,9 +801,12 @@ namespace iPrntRendCmd
                         }
 
                         RegistryKey RegistryInfo = Registry.LocalMachine;
-                        if (RegistryInfo.OpenSubKey(Global.RendererConsts.RENDERER_REGISTRY_KEY, true) == null)
+                        using (RegistryKey rendererKey = RegistryInfo.OpenSubKey(Global.RendererConsts.RENDERER_REGISTRY_KEY, true))
                         {
-                            Global.VERSION_INSTALLED_OLDER_THAN_2_0 = 1;
+                            if (rendererKey == null)
+                            {
+                                Global.VERSION_INSTALLED_OLDER_THAN_2_0 = 1;
+                            }
                         }
 
                         if (!rendererObj.secureServer.HasValue)
@@ -856,13 +863,16 @@ namespace iPrntRendCmd
                         rendererObj.rebuildPersistentList();
 
                         //update the reg entry with the version.
-                        if (RegistryInfo.CreateSubKey(Global.RendererConsts.RENDERER_REGISTRY_KEY) != null)
+                        using (RegistryKey createdKey = RegistryInfo.CreateSubKey(Global.RendererConsts.RENDERER_REGISTRY_KEY))
                         {
-                            RegistryInfo = RegistryInfo.OpenSubKey(Global.RendererConsts.RENDERER_REGISTRY_KEY, true);
-                            if (RegistryInfo != null)
+                            if (createdKey != null)
                             {
-                                RegistryInfo.SetValue("CurrentVersion", Global.RendererConsts.RENDERER_VERSION.ToString(),
-                                                      RegistryValueKind.String);
+                                RegistryInfo = RegistryInfo.OpenSubKey(Global.RendererConsts.RENDERER_REGISTRY_KEY, true);
+                                if (RegistryInfo != null)
+                                {
+                                    RegistryInfo.SetValue("CurrentVersion", Global.RendererConsts.RENDERER_VERSION.ToString(),
+                                                          RegistryValueKind.String);
+                                }
                             }
                         }
                         RegistryInfo.Close();
