@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using iPrntRenderer;
 using Microsoft.Win32;
 using Xunit;
@@ -117,10 +118,20 @@ namespace iPrntRenderer.Tests
         }
 
         [Fact]
+        public void ReregisterStopsWhenTheServiceCannotBeStopped()
+        {
+            // No service control manager here: stopping the service fails.
+            Assert.Contains(R.stopfailed, Run(1, null, "-rt", TestEnvironment.Server));
+        }
+
+        [Fact]
         public void CleanupUnregistersFromEveryServer()
         {
             PairedMobileServer server = TestEnvironment.Pair();
-            string output = Run(0, null, "-rc");
+            string output = null;
+            // The SSL binding cannot be removed (there is none); the firewall rules are removed all the same.
+            string[] netsh = TestEnvironment.WithNetsh(() => output = Run(0, null, "-rc"), "http");
+            Assert.Equal(2, netsh.Count(call => call.StartsWith("advfirewall firewall delete rule")));
             Assert.Contains("Renderer cleanup completed.", output);
             Assert.Null(TestEnvironment.RendererAtStandIn(server.AssignedRendererId));
             Renderer.Instance.getRegisteredServersList();

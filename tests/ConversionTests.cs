@@ -43,12 +43,12 @@ namespace iPrntRenderer.Tests
         }
 
         [Theory]
-        [InlineData(true, JobState.CONVERTED, 0)]
-        [InlineData(false, JobState.CONVERSION_FAILED, 3002)]
-        public void ConverterManagerReportsTheResultIntoTheJob(bool validPdf, JobState expected, int errorCode)
+        [InlineData("managed-True.pdf", true, JobState.CONVERTED, 0, "managed-True")]
+        [InlineData("managed-False.pdf", false, JobState.CONVERSION_FAILED, 3002, null)]
+        [InlineData("managed-noextension", true, JobState.CONVERTED, 0, "managed-noextension.ps")]
+        public void ConverterManagerReportsTheResultIntoTheJob(string docName, bool validPdf, JobState expected, int errorCode, string converted)
         {
             TestEnvironment.Pair();
-            string docName = "managed-" + validPdf + ".pdf";
             string path = Global.DIR_LOC + "jobs\\" + docName;
             if (validPdf)
                 File.Copy(TestEnvironment.MakePdf(docName, 1), path, true);
@@ -63,7 +63,7 @@ namespace iPrntRenderer.Tests
             Assert.Equal(errorCode, job.errorCode);
             if (validPdf)
             {
-                Assert.Equal(Global.DIR_LOC + "jobs\\managed-True", job.convertedJobURI);
+                Assert.Equal(Global.DIR_LOC + "jobs\\" + converted, job.convertedJobURI);
                 Assert.Equal(1, TestEnvironment.PageCount(job.convertedJobURI));
             }
         }

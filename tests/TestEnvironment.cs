@@ -145,6 +145,34 @@ namespace iPrntRenderer.Tests
         }
 
         /// <summary>
+        /// Runs action with a stand-in netsh (Windows' network shell) first on PATH, for this process and the programs
+        /// it starts: it records each command line and exits with 1 for those that start with one of failing, else 0.
+        /// Gives the recorded command lines.
+        /// </summary>
+        public static string[] WithNetsh(Action action, params string[] failing)
+        {
+            string dir = Path.Combine(WorkDir, "netsh-bin"), calls = Path.Combine(dir, "calls"), script = Path.Combine(dir, "netsh"), output;
+            Directory.CreateDirectory(dir);
+            File.Delete(calls);
+            string cases = "";
+            foreach (string command in failing)
+                cases += "  \"" + command + "\"*) exit 1;;\n";
+            File.WriteAllText(script, "#!/bin/sh\necho \"$*\" >> " + Quote(calls) + "\ncase \"$*\" in\n" + cases + "esac\nexit 0\n");
+            Run("chmod", "+x " + Quote(script), null, out output);
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+            return File.Exists(calls) ? File.ReadAllLines(calls) : new string[0];
+        }
+
+        /// <summary>
         /// Runs iPrntRendCmd in the working directory with the given arguments and typed answers.
         /// </summary>
         public static int Command(string input, out string output, params string[] arguments)

@@ -497,7 +497,7 @@ namespace iPrntRenderer
                     app = resolveAppType(inFormat);
                 }
 
-                if (app.GetType() == typeof(MSPowerPoint))
+                if (app is MSPowerPoint)
                 {
                     if (!powerPoint.ValidVersion())
                     {
@@ -506,7 +506,7 @@ namespace iPrntRenderer
                         powerPoint.initializaApplication();
                     }
                 }
-                else if (app.GetType() == typeof(MSWord))
+                else if (app is MSWord)
                 {
                     if (!word.ValidVersion())
                     {
@@ -515,7 +515,7 @@ namespace iPrntRenderer
                         word.initializaApplication();
                     }
                 }
-                else if (app.GetType() == typeof(MSExcel))
+                else if (app is MSExcel)
                 {
                     if (!excel.ValidVersion())
                     {
@@ -575,7 +575,8 @@ namespace iPrntRenderer
                 app = resolveAppType(inFormat);
             }
 
-            string outFilePath = fileNameWithPath.Substring(0, fileNameWithPath.LastIndexOf('.'));
+            int extensionStart = fileNameWithPath.LastIndexOf('.');
+            string outFilePath = extensionStart == -1 ? fileNameWithPath + "." + outFormat : fileNameWithPath.Substring(0, extensionStart);
 
             if (app != null)
             {
@@ -590,6 +591,11 @@ namespace iPrntRenderer
                     convResult = 3000;
                 }
 
+            }
+            else
+            {
+                // Neither a format nor a file extension names an application.
+                convResult = Global.GlobalErrors.CONVERTER_GENERIC_ERROR;
             }
 
             log.Info("convert(): Conversion result = " + convResult.ToString());
@@ -673,6 +679,11 @@ namespace iPrntRenderer
                     MyException.DumpException(e);
                     convResult = 3000;
                 }
+            }
+            else
+            {
+                // Neither a format nor a file extension names an application.
+                convResult = Global.GlobalErrors.CONVERTER_GENERIC_ERROR;
             }
 
             app = null;

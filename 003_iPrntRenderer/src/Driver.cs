@@ -109,30 +109,34 @@ namespace iPrntRenderer
         public void DeRefer(String driverURI)
         {
             TryAndLock();
-            
-            for (int iReferenceCount = DriverURIList.Count - 1; iReferenceCount >= 0; --iReferenceCount)
+            try
             {
-                if (DriverURIList[iReferenceCount].DriverURI == driverURI)
+                for (int iReferenceCount = DriverURIList.Count - 1; iReferenceCount >= 0; --iReferenceCount)
                 {
-                    DriverRepositryRef reference = DriverURIList[iReferenceCount];
-                    int countVariable = --reference.PACount;
-                    if (countVariable != 0)
-                        break;
-                    else
+                    if (DriverURIList[iReferenceCount].DriverURI == driverURI)
                     {
-                        DriverURIList.RemoveAt(iReferenceCount);
-                        break;
+                        DriverRepositryRef reference = DriverURIList[iReferenceCount];
+                        int countVariable = --reference.PACount;
+                        if (countVariable != 0)
+                            break;
+                        else
+                        {
+                            DriverURIList.RemoveAt(iReferenceCount);
+                            break;
+                        }
                     }
                 }
-            }
-            
-            if (DriverURIList.Count() == 0)
-            {
-                Renderer.driverDictionary.Remove(driverKey);
-                PrinterSettings.UninstallLocalPrinterEx(driverKey);
-            }
 
-            Release();
+                if (DriverURIList.Count() == 0)
+                {
+                    Renderer.driverDictionary.Remove(driverKey);
+                    PrinterSettings.UninstallLocalPrinterEx(driverKey);
+                }
+            }
+            finally
+            {
+                Release();
+            }
         }
 
         public void UpdateURI(String oldDriverURI, String newDriverURI)

@@ -84,7 +84,8 @@ namespace iPrntRenderer
                     log.Error("Got some exception while while sending failed job status, will try later");
                     MyException.DumpException(e);
 
-                    if (jobToProc.state == JobState.SUBMITTING)
+                    // The state is already CONVERSION_FAILED when the status submission itself threw.
+                    if (jobToProc.state == JobState.SUBMITTING || jobToProc.state == JobState.CONVERSION_FAILED)
                     {
                         log.Error("FailedJobStatusThreadFn: Failed to submit converted job. Job Name:" +
                             jobToProc.docName + " Job ID :" + jobToProc.jobId);
@@ -98,7 +99,8 @@ namespace iPrntRenderer
                         else
                         {
                             log.Error("FailedJobStatusThreadFn: Will give it another try.");
-                            jobToProc.changeJobState(JobState.CONVERSION_FAILED);
+                            if (jobToProc.state == JobState.SUBMITTING)
+                                jobToProc.changeJobState(JobState.CONVERSION_FAILED);
                         }
                     }
                 }

@@ -243,8 +243,8 @@ namespace iPrntRenderer
             public const int FILE_NOT_FOUND_ERROR = 13001;
 
             // Configuration Errors code (14,000 + 14999).
-            public const int CONFIG_ERROR = 13000;
-            public const int NO_DRIVER_CHANGE = 13001;
+            public const int CONFIG_ERROR = 14000;
+            public const int NO_DRIVER_CHANGE = 14001;
 
         }
 

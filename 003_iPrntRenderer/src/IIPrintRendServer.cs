@@ -26,7 +26,7 @@ namespace iPrntRenderer
     {
         [OperationContract]
         [WebInvoke(Method = "POST", UriTemplate = "register", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Bare)]
-        void Register(ProxyRenderer proxyRenderer);
+        Status Register(ProxyRenderer proxyRenderer);
 
         [OperationContract]
         [WebInvoke(Method = "DELETE", UriTemplate = "register?serverDns={serverDns}", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Bare)]
@@ -34,7 +34,7 @@ namespace iPrntRenderer
 
         [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "renderer", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Bare)]
-        void ModifyRenderer(ProxyRenderer proxyRenderer);
+        Status ModifyRenderer(ProxyRenderer proxyRenderer);
 
         [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "status/{state}", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Bare)]

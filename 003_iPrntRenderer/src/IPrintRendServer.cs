@@ -142,7 +142,10 @@ namespace iPrntRenderer
         /// <param name="proxyRenderer">
         /// ProxyRenderer object.
         /// </param>
-        public void Register(ProxyRenderer proxyRenderer)
+        /// <returns>
+        /// Status object.
+        /// </returns>
+        public Status Register(ProxyRenderer proxyRenderer)
         {
             Status resultStatus = new Status();
             ProxyCredentials credentials = null;
@@ -164,7 +167,7 @@ namespace iPrntRenderer
                 if (resultStatus.errorCode != 0)
                 {
                     log.Error("ModifyRenderer: Failed to update formats in the configuration file.", new String[] { });
-                    return;
+                    return resultStatus;
                 }
                 // Re initialize the converter list
                 ConverterManager.Instance.reloadConverter();
@@ -181,6 +184,7 @@ namespace iPrntRenderer
             {
                 resultStatus.errorDesc = resources.GetString("registersuccess") + serverDns;
             }
+            return resultStatus;
         }
 
         /// <summary>
@@ -260,7 +264,10 @@ namespace iPrntRenderer
         /// <param name="proxyRenderer">
         /// ProxyRenderer instance.
         /// </param>
-        public void ModifyRenderer(ProxyRenderer proxyRenderer)
+        /// <returns>
+        /// Status object.
+        /// </returns>
+        public Status ModifyRenderer(ProxyRenderer proxyRenderer)
         {
             Status resultStatus = new Status();
             string serverDns = GetServerDns(proxyRenderer);
@@ -283,7 +290,7 @@ namespace iPrntRenderer
                 if (resultStatus.errorCode != 0)
                 {
                     log.Error("ModifyRenderer: Failed to update formats in the configuration file.", new String[] { });
-                    return;
+                    return resultStatus;
                 }
                 // Re initialize the converter list
                 ConverterManager.Instance.reloadConverter();
@@ -291,6 +298,7 @@ namespace iPrntRenderer
                 hasFormatUpdated = true;
             }            
             resultStatus.errorCode = rendererObj.Update(proxyRenderer, serverDns, hasFormatUpdated);
+            return resultStatus;
         }
 
         /// <summary>

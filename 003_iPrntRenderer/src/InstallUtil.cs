@@ -20,8 +20,8 @@ namespace iPrntRenderer
         {
             try
             {
-                Mutex.OpenExisting(strInstallMutexName);
-                return true;
+                using (Mutex.OpenExisting(strInstallMutexName))
+                    return true;
             }
             catch
             {
@@ -69,7 +69,7 @@ namespace iPrntRenderer
                     wAdmin.UserName = "LocalSystem";
                     wAdmin.Password = CredentialUtil.convertToSecureString("");
                     ServiceUtil.ConfigureService(Global.RenderingServiceName, wAdmin);
-                    bool rmstatus = ServerCertificate.Instance.Remove() && RestServerUtil.RemovePortFromWindowsFirewall(Global.defaultRestServerPort) && RestServerUtil.RemovePortFromWindowsFirewall(Global.defaultRestServerPortNonSecure);
+                    bool rmstatus = ServerCertificate.Instance.Remove() & RestServerUtil.RemovePortFromWindowsFirewall(Global.defaultRestServerPort) & RestServerUtil.RemovePortFromWindowsFirewall(Global.defaultRestServerPortNonSecure);
 
                     Renderercleanup();
 

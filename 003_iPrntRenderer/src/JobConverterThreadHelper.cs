@@ -74,6 +74,9 @@ namespace iPrntRenderer
             {
                 log.Error("Got some exception while converting a Job");
                 MyException.DumpException(e);
+                // The converter threw before it reported a result, so the job is still CONVERTING.
+                if (jobToProc.state == JobState.CONVERTING)
+                    setConversionResult(Global.GlobalErrors.CONVERTER_GENERIC_ERROR, "", null);
             }
         }
     }

@@ -153,9 +153,10 @@ namespace iPrntRenderer
                 }
                 catch (Exception e)
                 {
-                    // Bounds parsed before the exception are kept, so "x" leaves both at 0 and
-                    // everything prints.
+                    // A range that cannot be read, such as "x" or "3-", prints everything.
                     MyException.DumpException(e);
+                    startPage = 0;
+                    endPage = 0;
                     retStatus = Global.GlobalErrors.CONVERTER_PRINTING_OPTIONS_ERROR;
                 }
             }
@@ -310,9 +311,9 @@ namespace iPrntRenderer
             int retStatus = 0;
             string xlsmFileWithPath = null;
             object optionalParameter = Missing.Value;
+            Excel.Workbook xlWorkbook = null;
             try
             {
-                Excel.Workbook xlWorkbook = null;
                 Excel.Workbooks xlWorkbooks = this.excel.Workbooks;
                 xlWorkbook = xlWorkbooks.Open(inputFileNameWithPath, true, true, optionalParameter,
                     optionalParameter, optionalParameter, true, optionalParameter, optionalParameter, optionalParameter, optionalParameter, optionalParameter, false, optionalParameter, optionalParameter);
@@ -321,7 +322,7 @@ namespace iPrntRenderer
                 xlsmFileWithPath = Path.GetTempPath() + Guid.NewGuid().ToString() + ".xls" + (xlWorkbook.HasVBProject ? "m" : "x");
                 // After SaveAs the workbook object refers to the temporary copy, so the PDF below
                 // is exported from that copy.
-                xlWorkbook.SaveAs(xlsmFileWithPath, Excel.XlFileFormat.xlOpenXMLWorkbook,
+                xlWorkbook.SaveAs(xlsmFileWithPath, xlWorkbook.HasVBProject ? Excel.XlFileFormat.xlOpenXMLWorkbookMacroEnabled : Excel.XlFileFormat.xlOpenXMLWorkbook,
                    Type.Missing, Type.Missing, Type.Missing, false, Excel.XlSaveAsAccessMode.xlNoChange,
                    Type.Missing, false, Type.Missing, Type.Missing, Type.Missing);
 
@@ -331,11 +332,14 @@ namespace iPrntRenderer
                          Excel.XlFixedFormatQuality.xlQualityStandard, Type.Missing, false, Type.Missing, Type.Missing, false, Type.Missing);
                 // Closes every workbook open in this Excel instance, not only the one opened here.
                 xlWorkbooks.Close();
+                File.Delete(xlsmFileWithPath);
             }
             catch (Exception e)
             {
                 // Any failure in open, save or export is reported as CONVERTER_JOBFILE_OPEN_ERROR.
                 MyException.DumpException(e);
+                if (xlWorkbook != null)
+                    xlWorkbook.Close(SaveChanges: false);
                 retStatus = Global.GlobalErrors.CONVERTER_JOBFILE_OPEN_ERROR;
                 return retStatus;
             }

@@ -193,9 +193,10 @@ namespace iPrntRenderer
                     }
                     catch (Exception e)
                     {
-                        // Bounds parsed before the exception are kept, and printing still proceeds
-                        // with them.
+                        // A range that cannot be read, such as "x" or "3-", prints all slides.
                         MyException.DumpException(e);
+                        startPage = 1;
+                        endPage = presentation.Slides.Count;
                         retStatus = Global.GlobalErrors.CONVERTER_PRINTING_OPTIONS_ERROR;
                     }
                 }
@@ -234,10 +235,13 @@ namespace iPrntRenderer
             catch (COMException e)
             {
                 // Catches COM errors from steps outside the inner try blocks, such as setting
-                // print options; other exception types propagate to the caller.
+                // print options, and closes the presentation; other exception types propagate to
+                // the caller.
                 log.Error("renderDoc(): COM exception, marking the job for retry later on.");
                 MyException.DumpException(e);
                 retStatus = Global.GlobalErrors.CONVERTER_RENDERING_ERROR_RETRY;
+                if (presentation != null)
+                    presentation.Close();
             }
             conversionState = Global.ConversionState.CONV_DONE;
             return retStatus;
@@ -247,11 +251,12 @@ namespace iPrntRenderer
         public int convertTopdf(string fileNameWithPath, string destFileNameWithPath)
         {
             int retStatus = 0;
+            ppt.Presentation presentation = null;
             try
             {
-               // The returned presentation is not kept. The next line works on ActivePresentation,
-               // so it relies on the file just opened being the active one.
-               powerPoint.Presentations.Open(fileNameWithPath, MsoTriState.msoFalse, MsoTriState.msoTrue, MsoTriState.msoFalse);
+               // The next line works on ActivePresentation, so it relies on the file just opened
+               // being the active one.
+               presentation = powerPoint.Presentations.Open(fileNameWithPath, MsoTriState.msoFalse, MsoTriState.msoTrue, MsoTriState.msoFalse);
                 // Saves as PDF with embedded TrueType fonts.
                 powerPoint.ActivePresentation.SaveAs(destFileNameWithPath, ppt.PpSaveAsFileType.ppSaveAsPDF, MsoTriState.msoCTrue);
                 powerPoint.ActivePresentation.Close();
@@ -259,8 +264,11 @@ namespace iPrntRenderer
             catch (Exception e)
             {
                 MyException.DumpException(e);
-                // Any failure in open, save or close is reported as CONVERTER_JOBFILE_OPEN_ERROR.
+                // Any failure in open, save or close is reported as CONVERTER_JOBFILE_OPEN_ERROR,
+                // and a presentation that was opened is closed.
                 retStatus = Global.GlobalErrors.CONVERTER_JOBFILE_OPEN_ERROR;
+                if (presentation != null)
+                    presentation.Close();
                 return retStatus;
             }
             return retStatus;

@@ -108,15 +108,15 @@ namespace iPrntRenderer
                 if (docFileNameWithPath.EndsWith(".rtf") || docFileNameWithPath.EndsWith(".RTF"))
                 {
                     aDoc = word.Documents.Open(ref fileName, ConfirmConversions, WritePasswordTemplate, ref oMissing, ref oMissing,
-                    ref oMissing, ReadOnly, ref oMissing, ref oMissing, WdOpenFormat.wdOpenFormatRTF,
-                    ref oMissing, AddToRecentFiles, PasswordDocument, ref oMissing, PasswordTemplate,
+                    ref oMissing, Revert, ref oMissing, ref oMissing, WdOpenFormat.wdOpenFormatRTF,
+                    ref oMissing, AddToRecentFiles, ref oMissing, ref oMissing, PasswordTemplate,
                         ref oMissing);
                 }
                 else
                 {
                     aDoc = word.Documents.Open(ref fileName, ConfirmConversions, WritePasswordTemplate, ref oMissing, ref oMissing,
-                    ref oMissing, ReadOnly, ref oMissing, ref oMissing, ref oMissing,
-                    ref oMissing, AddToRecentFiles, PasswordDocument, ref oMissing, PasswordTemplate,
+                    ref oMissing, Revert, ref oMissing, ref oMissing, ref oMissing,
+                    ref oMissing, AddToRecentFiles, ref oMissing, ref oMissing, PasswordTemplate,
                         ref oMissing);
                 }
 
@@ -247,11 +247,12 @@ namespace iPrntRenderer
         public int convertTopdf(string inFileNameWithPath, string outFileNameWithPath)
         {
             int retVal = 0;
+            Microsoft.Office.Interop.Word._Document aDoc = null;
 
             try
             {
                 object fileName = inFileNameWithPath;
-                Microsoft.Office.Interop.Word._Document aDoc = word.Documents.Open(ref fileName, ref oMissing, ref oMissing, ref oMissing,
+                aDoc = word.Documents.Open(ref fileName, ref oMissing, ref oMissing, ref oMissing,
                     ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing, ref oMissing,
                     ref oMissing, ref oMissing, ref oMissing);
                 aDoc.Activate();
@@ -269,6 +270,11 @@ namespace iPrntRenderer
             {
                 MyException.DumpException(e);
                 retVal = 3001;
+                if (aDoc != null)
+                {
+                    object saveChanges = WdSaveOptions.wdDoNotSaveChanges;
+                    aDoc.Close(ref saveChanges, ref oMissing, ref oMissing);
+                }
                 return retVal;
             }
 

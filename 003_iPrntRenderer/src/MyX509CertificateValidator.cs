@@ -27,8 +27,9 @@ namespace iPrntRenderer
                 throw new ArgumentNullException("certificate");
             }
 
-            // check that the certificate chain is valid.
-            if (!certificate.Verify())
+            // check that the certificate chain is valid and that it was issued by the issuer of the
+            // configured server certificate.
+            if (!certificate.Verify() || certificate.IssuerName.Name != this.certificate.IssuerName.Name)
             {
                 log.Error("MyX509CertificateValidator: Client Certificate mismatch.", new String[] { });
                 throw new SecurityTokenValidationException("Certificate was not issued by a trusted issuer");

@@ -88,10 +88,12 @@ namespace iPrntRenderer
                         WindowStyle = ProcessWindowStyle.Hidden,
                         WorkingDirectory = Environment.SystemDirectory
                     };
-                    Process printui = Process.Start(printuiProcess);
-                    if (printui != null)
+                    using (Process printui = Process.Start(printuiProcess))
                     {
-                        printui.WaitForExit();
+                        if (printui != null)
+                        {
+                            printui.WaitForExit();
+                        }
                     }
 
 
@@ -350,79 +352,84 @@ namespace iPrntRenderer
             string portName = Global.PORT_ABBREVATION + IPAddress;
             string[] files = Directory.GetFiles(infPath, "*.inf");
             Boolean isDriverInstallSuccess = false;
-            foreach (string DriverFile in files)
+            try
             {
-
-                //Copied from PrintUtil we dont troy to install depricated driver
-                if (DriverFile.Contains("ndps.inf"))
+                foreach (string DriverFile in files)
                 {
-                    log.Debug("Ignoring depricated file:" + DriverFile);
-                    continue;
-                }
 
-                try
-                {
-                    ProcessStartInfo startInfo = new ProcessStartInfo("rundll32");
-                    startInfo.Arguments = "printui.dll,PrintUIEntry /if /b \"" + StripQuotes(printerName) + "\" /r \"" + StripQuotes(portName) + "\" /f \"" + StripQuotes(DriverFile) + "\" /m \"" + StripQuotes(PrinterModel) + "\" ";
-                    if (!isViaCmd)
+                    //Copied from PrintUtil we dont troy to install depricated driver
+                    if (DriverFile.Contains("ndps.inf"))
                     {
-                        startInfo.Arguments += " /q";
+                        log.Debug("Ignoring depricated file:" + DriverFile);
+                        continue;
                     }
-                    startInfo.WorkingDirectory = Environment.SystemDirectory;
-                    Process printui = Process.Start(startInfo);
-                    if (printui != null)
+
+                    try
                     {
-                        if (printui.WaitForExit(420000))
+                        ProcessStartInfo startInfo = new ProcessStartInfo("rundll32");
+                        startInfo.Arguments = "printui.dll,PrintUIEntry /if /b \"" + StripQuotes(printerName) + "\" /r \"" + StripQuotes(portName) + "\" /f \"" + StripQuotes(DriverFile) + "\" /m \"" + StripQuotes(PrinterModel) + "\" ";
+                        if (!isViaCmd)
                         {
-                            if (PrinterUtil.isPrinterInstalled(printerName))
+                            startInfo.Arguments += " /q";
+                        }
+                        startInfo.WorkingDirectory = Environment.SystemDirectory;
+                        using (Process printui = Process.Start(startInfo))
+                        {
+                            if (printui != null)
                             {
-                                SystemUtil.PrinttoCsvFile(isViaCmd, Global.csvSeparator, new string[] { "installDriverStatus" }, new string[] { "DriverinstallSuccess" });
-                                isDriverInstallSuccess = true;
-                                log.Debug("Printer Installed successfully");
+                                if (printui.WaitForExit(420000))
+                                {
+                                    if (PrinterUtil.isPrinterInstalled(printerName))
+                                    {
+                                        SystemUtil.PrinttoCsvFile(isViaCmd, Global.csvSeparator, new string[] { "installDriverStatus" }, new string[] { "DriverinstallSuccess" });
+                                        isDriverInstallSuccess = true;
+                                        log.Debug("Printer Installed successfully");
+                                    }
+                                    else
+                                    {
+                                        SystemUtil.PrinttoCsvFile(isViaCmd, printui.ExitCode + Global.csvSeparator, new string[] { "installDriverStatus" }, new string[] { "DriverinstallFailed" });
+                                        SystemUtil.PrinttoCsvFile(isViaCmd, Global.csvSeparator, new string[] { "installPrinterStatus" }, new string[] { "failed" });
+                                        log.Error("installPrinter() - Failed to install driver:["+printerName+"]");
+                                    }
+                                }
+                                else
+                                {
+                                    SystemUtil.PrinttoCsvFile(isViaCmd, Global.csvSeparator, new string[] { "installDriverStatus", "installPrinterStatus" },
+                                        new string[] { "DriverinstallTimeout", "failed" });
+                                    log.Error("Timeout for driver installation, failed to install driver properly");
+
+                                }
+
                             }
                             else
                             {
-                                SystemUtil.PrinttoCsvFile(isViaCmd, printui.ExitCode + Global.csvSeparator, new string[] { "installDriverStatus" }, new string[] { "DriverinstallFailed" });
-                                SystemUtil.PrinttoCsvFile(isViaCmd, Global.csvSeparator, new string[] { "installPrinterStatus" }, new string[] { "failed" });
-                                log.Error("installPrinter() - Failed to install driver:["+printerName+"]");
+                                SystemUtil.PrinttoCsvFile(isViaCmd, Global.csvSeparator, new string[] { "installDriverStatus", "installPrinterStatus" },
+                                    new string[] { "DriverinstallTimeout", "failed" });
+                                isDriverInstallSuccess = false;
+
                             }
                         }
-                        else
-                        {
-                            SystemUtil.PrinttoCsvFile(isViaCmd, Global.csvSeparator, new string[] { "installDriverStatus", "installPrinterStatus" },
-                                new string[] { "DriverinstallTimeout", "failed" });
-                            log.Error("Timeout for driver installation, failed to install driver properly");
-
-                        }
-
-                    }
-                    else
-                    {
-                        SystemUtil.PrinttoCsvFile(isViaCmd, Global.csvSeparator, new string[] { "installDriverStatus", "installPrinterStatus" },
-                            new string[] { "DriverinstallTimeout", "failed" });
-                        isDriverInstallSuccess = false;
-
-                    }
-                }
-                catch (Exception ex)
-                {
-                    throw new MyException.ConfigurationException("installPrinter: Inner exception while installing ptinter for:" + printerName, ex);
-                }
-                finally
-                {
-                    //Spooler service is crashing because of continious failures in printui drive install, seems sometimes it stratrs the installation in  background even after fails
-                    //so deleting the inf directory
-                    try
-                    {
-                        log.Debug("installPrinter() - Deleting Directory" + infPath);
-                        Directory.Delete(infPath, true);
                     }
                     catch (Exception ex)
                     {
-                        log.Warn("installPrinter() - Exception while deleting directory " + infPath +" : "+ ex);
+                        throw new MyException.ConfigurationException("installPrinter: Inner exception while installing ptinter for:" + printerName, ex);
                     }
-
                 }
+            }
+            finally
+            {
+                //Spooler service is crashing because of continious failures in printui drive install, seems sometimes it stratrs the installation in  background even after fails
+                //so deleting the inf directory
+                try
+                {
+                    log.Debug("installPrinter() - Deleting Directory" + infPath);
+                    Directory.Delete(infPath, true);
+                }
+                catch (Exception ex)
+                {
+                    log.Warn("installPrinter() - Exception while deleting directory " + infPath +" : "+ ex);
+                }
+
             }
 
             if (!isDriverInstallSuccess)

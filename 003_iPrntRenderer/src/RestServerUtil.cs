@@ -46,15 +46,17 @@ namespace iPrntRenderer
             // Get the OS information
             platform.osServicePack =  osInfo.ServicePack;
             platform.osVersion = osInfo.Version.ToString();
-            String key = "SOFTWARE\\Wow6432Node\\Microsoft\\Windows NT\\CurrentVersion";
+            String key = "SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion";
             RegistryKey localMachineKey = Registry.LocalMachine;
-            RegistryKey productNameKey = localMachineKey.OpenSubKey(key);
-            if (productNameKey != null)
+            using (RegistryKey productNameKey = localMachineKey.OpenSubKey(key))
             {
-                object productName = productNameKey.GetValue("ProductName");
-                if (productName != null)
+                if (productNameKey != null)
                 {
-                    platform.osName = productName.ToString();
+                    object productName = productNameKey.GetValue("ProductName");
+                    if (productName != null)
+                    {
+                        platform.osName = productName.ToString();
+                    }
                 }
             }
             if (Environment.Is64BitOperatingSystem)
@@ -151,8 +153,12 @@ namespace iPrntRenderer
                 pro.RedirectStandardOutput = true;
                 pro.UseShellExecute = false;
                 pro.CreateNoWindow = true;
-                System.Diagnostics.Process.Start(pro);
-                return true;
+                using (System.Diagnostics.Process netsh = System.Diagnostics.Process.Start(pro))
+                {
+                    netsh.StandardOutput.ReadToEnd();
+                    netsh.WaitForExit();
+                    return netsh.ExitCode == 0;
+                }
             }
             catch (Exception e)
             {
@@ -475,13 +481,14 @@ namespace iPrntRenderer
                     store.Remove(cert);
                     store.Close();
 
-                    //trusted store
+                    //trusted store: the root whose subject is the server certificate's issuer
                     store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
                     store.Open(OpenFlags.MaxAllowed);
+                    cert = null;
                     foreach (X509Certificate2 t_cert in store.Certificates)
                     {
                         String CertName = t_cert.SubjectName.Name;
-                        if (!String.IsNullOrEmpty(CertName) && CertName.IndexOf(issuername) != -1)
+                        if (!String.IsNullOrEmpty(CertName) && CertName == issuername)
                         {
                             cert = t_cert;
                         }

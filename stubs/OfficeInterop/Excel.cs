@@ -83,7 +83,8 @@ namespace Microsoft.Office.Interop.Excel
 
     public enum XlFileFormat
     {
-        xlOpenXMLWorkbook = 51
+        xlOpenXMLWorkbook = 51,
+        xlOpenXMLWorkbookMacroEnabled = 52
     }
 
     public enum XlSaveAsAccessMode

@@ -430,7 +430,7 @@ def main():
                                      method="POST", headers={"Content-Type": "application/json"})
         try:
             with urllib.request.urlopen(req, timeout=60) as r:
-                print("HTTP %d" % r.status)
+                print("HTTP %d %s" % (r.status, r.read().decode(errors="replace")))
                 return 0
         except urllib.error.HTTPError as e:
             print("HTTP %d %s" % (e.code, e.read().decode(errors="replace")))
