@@ -304,8 +304,10 @@ namespace iPrint_Rendering_Service
         /// <param name="savedState">Saved State</param>
         public override void Commit(System.Collections.IDictionary savedState)
         {
-            // Adds the local printer port named by Global.defaultPrinterFileName.
+            // Adds the local printer port named by Global.defaultPrinterFileName, then commits the
+            // child installers; OnCommitted restarts a running service.
             PrinterUtil.AddLocalPort(Global.defaultPrinterFileName);
+            base.Commit(savedState);
         }
                 
         private void startService()
@@ -327,9 +329,10 @@ namespace iPrint_Rendering_Service
 
         /// <summary>
         /// Each pass retries the whole sequence from the start: any exception, such as a locked
-        /// file or a missing folder or registry key, waits 5 seconds and tries again. Example:
-        /// after 18 failed passes timeout reaches 90000 and the loop ends silently. Files already
-        /// deleted do not matter on a retry, because File.Delete does not throw for a missing file.
+        /// file, waits 5 seconds and tries again; a missing folder or registry key is skipped.
+        /// Example: after 18 failed passes timeout reaches 90000 and the loop ends silently. Files
+        /// already deleted do not matter on a retry, because File.Delete does not throw for a
+        /// missing file.
         /// </summary>
         private void deleteFiles()
         {
@@ -339,16 +342,19 @@ namespace iPrint_Rendering_Service
             {
                 try
                 {
+                    if (Directory.Exists(Global.DIR_LOC + "Certificates\\"))
                     foreach (string file in Directory.GetFiles(Global.DIR_LOC + "Certificates\\", "*_cert.cer"))
                     {
                         File.Delete(file);
                     }
+                    if (Directory.Exists(Global.DIR_LOC + "jobs\\"))
                     foreach (string file in Directory.GetFiles(Global.DIR_LOC + "jobs\\", "*.*"))
                     {
                         File.Delete(file);
                     }
                     File.Delete(Global.RendererConsts.RENDERER_DB);
                     File.Delete(Global.RendererConsts.RENDERER_DRIVERS_DB);
+                    if (Directory.Exists(Global.DIR_LOC + "log\\"))
                     foreach (string file in Directory.GetFiles(Global.DIR_LOC + "log\\", "*.*log*"))
                     {
                         File.Delete(file);
@@ -356,18 +362,15 @@ namespace iPrint_Rendering_Service
                     FileUtil.DeleteFilesFromDirectory(Global.DIR_LOC + "drivers\\");
                     // The client tree and the ndps folder are removed only when the main key opens
                     // and the version value is absent, so that GetValue returns its "none"
-                    // default. If the key named by Global.iPrintClient is missing, GetValue
-                    // returns null and ToString throws, which leads to a retry.
+                    // default.
                     if (Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Global.iPrintClientMain, true) != null && string.Compare(Microsoft.Win32.Registry.GetValue(Global.iPrintClient, Global.iPrintClientVersion, "none").ToString(), "none") == 0)
                     {
                         FileUtil.DeleteFilesFromDirectory(Global.ndpsFolder);
-                        Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(Global.iPrintClientMain);
-                        Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(Global.iPrintClientMain);
+                        Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(Global.iPrintClientMain, false);
+                        Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(Global.iPrintClientMain, false);
                     }
-                    // DeleteSubKeyTree throws when the key does not exist, so a missing PDFTools
-                    // key keeps the loop retrying until the timeout.
-                    Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(Global.iPrintClientPDFTools);
-                    Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(Global.iPrintClientPDFTools);
+                    Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(Global.iPrintClientPDFTools, false);
+                    Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(Global.iPrintClientPDFTools, false);
                     done = true;
                 }
                 catch (System.Exception)
@@ -436,12 +439,11 @@ namespace iPrint_Rendering_Service
                 try
                 {
                     ServiceUtil.StopService(Global.RenderingServiceName);
-                    // The && short-circuits: the firewall ports are removed only after the
-                    // certificate removal returns true, and the non-secure port only after the
-                    // secure port succeeds.
-                    if (ServerCertificate.Instance.Remove() && RestServerUtil.RemovePortFromWindowsFirewall(Global.defaultRestServerPort)
+                    // The & does not short-circuit: both firewall ports are removed whether or not
+                    // the certificate removal succeeds.
+                    if (ServerCertificate.Instance.Remove() & RestServerUtil.RemovePortFromWindowsFirewall(Global.defaultRestServerPort)
 
-                        && RestServerUtil.RemovePortFromWindowsFirewall(Global.defaultRestServerPortNonSecure))
+                        & RestServerUtil.RemovePortFromWindowsFirewall(Global.defaultRestServerPortNonSecure))
                     {
 
                     }
