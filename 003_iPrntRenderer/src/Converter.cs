@@ -490,6 +490,11 @@ namespace iPrntRenderer
                         log.Warn("convert(): format is null and file extension is " + extension2);
                         app = resolveAppType(extension2);
                     }
+                    else
+                    {
+                        // Neither a format nor a file extension names an application.
+                        app = generic;
+                    }
                 }
                 else
                 {
@@ -497,7 +502,7 @@ namespace iPrntRenderer
                     app = resolveAppType(inFormat);
                 }
 
-                if (app is MSPowerPoint)
+                if (app.GetType() == typeof(MSPowerPoint))
                 {
                     if (!powerPoint.ValidVersion())
                     {
@@ -506,7 +511,7 @@ namespace iPrntRenderer
                         powerPoint.initializaApplication();
                     }
                 }
-                else if (app is MSWord)
+                else if (app.GetType() == typeof(MSWord))
                 {
                     if (!word.ValidVersion())
                     {
@@ -515,7 +520,7 @@ namespace iPrntRenderer
                         word.initializaApplication();
                     }
                 }
-                else if (app is MSExcel)
+                else if (app.GetType() == typeof(MSExcel))
                 {
                     if (!excel.ValidVersion())
                     {
@@ -568,6 +573,11 @@ namespace iPrntRenderer
                     log.Warn("convert(): format is null and file extension is " + extension2);
                     app = resolveAppType(extension2);
                 }
+                else
+                {
+                    // Neither a format nor a file extension names an application.
+                    app = generic;
+                }
             }
             else
             {
@@ -591,11 +601,6 @@ namespace iPrntRenderer
                     convResult = 3000;
                 }
 
-            }
-            else
-            {
-                // Neither a format nor a file extension names an application.
-                convResult = Global.GlobalErrors.CONVERTER_GENERIC_ERROR;
             }
 
             log.Info("convert(): Conversion result = " + convResult.ToString());
@@ -660,6 +665,11 @@ namespace iPrntRenderer
                     log.Warn("convert(): format is null and file extension is " + extension2);
                     app = resolveAppType(extension2);
                 }
+                else
+                {
+                    // Neither a format nor a file extension names an application.
+                    app = generic;
+                }
             }
             else
             {
@@ -679,11 +689,6 @@ namespace iPrntRenderer
                     MyException.DumpException(e);
                     convResult = 3000;
                 }
-            }
-            else
-            {
-                // Neither a format nor a file extension names an application.
-                convResult = Global.GlobalErrors.CONVERTER_GENERIC_ERROR;
             }
 
             app = null;
