@@ -8,7 +8,7 @@ set -e
 ROOT=$(cd "$(dirname "$0")/../.." && pwd)
 ACCOUNT=${1:-".\\$(id -un)"}
 WORKDIR=$(mkdir -p "${2:-./run}" && cd "${2:-./run}" && pwd)
-EXE=$(realpath "${3:-$ROOT/001_iPrintRenderingService/bin/Debug/net48/iPrintRenderingService.exe}")
+EXE=$(realpath "${3:-$ROOT/iPrint_Rendering_Service/bin/Debug/net48/iPrintRenderingService.exe}")
 
 # Mono keeps HKLM as files: one folder per key (names in lower case), values in values.xml.
 KEY="${MONO_REGISTRY_PATH:-/etc/mono/registry}/LocalMachine/system/currentcontrolset/services/iprntrendsrv"
