@@ -114,10 +114,10 @@ namespace iPrint_Rendering_Service
             // The renderer is stopped before its helper applications are killed, and the REST
             // server is stopped before the spooler is cleaned.
             DestroyRenderer();
-            SystemUtil.KillProcess("WINWORD");
-            SystemUtil.KillProcess("EXCEL");
-            SystemUtil.KillProcess("POWERPNT");
-            SystemUtil.KillProcess("Acrobat");            
+            SystemUtil.KillProcess(Global.MSWORD_PROCESS_NAME);
+            SystemUtil.KillProcess(Global.MSEXCEL_PROCESS_NAME);
+            SystemUtil.KillProcess(Global.MSPOWERPOINT_PROCESS_NAME);
+            SystemUtil.KillProcess(Global.ACROBAT_PROCESS_NAME);            
             iPrintRestServer.Stop();
             eventLog.Source = Global.RenderingService;
             eventLog.WriteEntry("iPrint Rest & Rendering Service Stopped");
@@ -144,7 +144,7 @@ namespace iPrint_Rendering_Service
 
             // Plain string concatenation, so Global.DIR_LOC must end with a path separator for
             // this path and the conf and log paths below to resolve.
-            string confPath = Global.DIR_LOC + @"conf\iPrintRenderer.conf";
+            string confPath = Global.DIR_LOC + Global.confDir + Global.confFileName;
             conf.load(confPath);
         }
         /// <summary>
@@ -153,7 +153,7 @@ namespace iPrint_Rendering_Service
         /// </summary>
         private void StartServiceTrace()
         {
-            RendererLogManager.Configure(Global.DIR_LOC + @"conf\");
+            RendererLogManager.Configure(Global.DIR_LOC + Global.confDir);
             // One message at each of three levels shows in the log which levels the loaded
             // configuration lets through.
             log.Info("Info log");
@@ -167,7 +167,7 @@ namespace iPrint_Rendering_Service
         {
             // Opens Service.log in append mode on every call, creating the file if it is missing;
             // the log folder must already exist, or the constructor throws.
-            StreamWriter sw= new StreamWriter(Global.DIR_LOC + @"log\Service.log", true);
+            StreamWriter sw= new StreamWriter(Global.DIR_LOC + Global.logDir + Global.serviceLogFileName, true);
             sw.WriteLine(content);
             log.Debug(content);
             sw.Close();
@@ -338,28 +338,28 @@ namespace iPrint_Rendering_Service
         {
             int timeout = 0;
             bool done = false;
-            while (timeout < 90000 && done == false)
+            while (timeout < Global.TimeConsts.UNINSTALLER_WAIT && done == false)
             {
                 try
                 {
-                    if (Directory.Exists(Global.DIR_LOC + "Certificates\\"))
-                    foreach (string file in Directory.GetFiles(Global.DIR_LOC + "Certificates\\", "*_cert.cer"))
+                    if (Directory.Exists(Global.DIR_LOC + Global.certDir))
+                    foreach (string file in Directory.GetFiles(Global.DIR_LOC + Global.certDir, "*_cert.cer"))
                     {
                         File.Delete(file);
                     }
-                    if (Directory.Exists(Global.DIR_LOC + "jobs\\"))
-                    foreach (string file in Directory.GetFiles(Global.DIR_LOC + "jobs\\", "*.*"))
+                    if (Directory.Exists(Global.DIR_LOC + Global.jobsDir))
+                    foreach (string file in Directory.GetFiles(Global.DIR_LOC + Global.jobsDir, "*.*"))
                     {
                         File.Delete(file);
                     }
                     File.Delete(Global.RendererConsts.RENDERER_DB);
                     File.Delete(Global.RendererConsts.RENDERER_DRIVERS_DB);
-                    if (Directory.Exists(Global.DIR_LOC + "log\\"))
-                    foreach (string file in Directory.GetFiles(Global.DIR_LOC + "log\\", "*.*log*"))
+                    if (Directory.Exists(Global.DIR_LOC + Global.logDir))
+                    foreach (string file in Directory.GetFiles(Global.DIR_LOC + Global.logDir, "*.*log*"))
                     {
                         File.Delete(file);
                     }
-                    FileUtil.DeleteFilesFromDirectory(Global.DIR_LOC + "drivers\\");
+                    FileUtil.DeleteFilesFromDirectory(Global.DIR_LOC + Global.driversDir);
                     // The client tree and the ndps folder are removed only when the main key opens
                     // and the version value is absent, so that GetValue returns its "none"
                     // default.
@@ -375,8 +375,8 @@ namespace iPrint_Rendering_Service
                 }
                 catch (System.Exception)
                 {
-                    Thread.Sleep(5000);
-                    timeout += 5000;
+                    Thread.Sleep(Global.TimeConsts.UNINSTALLER_TIMEOUT_ICREMENT);
+                    timeout += Global.TimeConsts.UNINSTALLER_TIMEOUT_ICREMENT;
                 }
             }
         }

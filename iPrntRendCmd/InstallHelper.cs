@@ -23,7 +23,7 @@ namespace iPrntRendCmd
             InitializeComponent();
 
             ConfigProperties configProps = ConfigProperties.Instance;
-            configProps.load(Global.DIR_LOC + "conf\\iPrintRenderer.conf");
+            configProps.load(Global.DIR_LOC + Global.confDir + Global.confFileName);
 
             resources = new System.Resources.ResourceManager(typeof(iPrntRendResources.Properties.Resources));
         }
@@ -37,7 +37,7 @@ namespace iPrntRendCmd
                 try
                 {
                     {
-                        RendererLogManager.Configure(Global.DIR_LOC + "conf\\");
+                        RendererLogManager.Configure(Global.DIR_LOC + Global.confDir);
                         //unregister the services
                         Renderer renObj = Renderer.Instance;
 
@@ -54,18 +54,18 @@ namespace iPrntRendCmd
 
                         //remove the iPrint Renderer registry entries
                         Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine;
-                        Microsoft.Win32.RegistryKey rendererKey = rk.OpenSubKey("Software\\\\Novell iPrint Renderer\\\\", true);
+                        Microsoft.Win32.RegistryKey rendererKey = rk.OpenSubKey(Global.RendererConsts.RENDERER_REGISTRY_KEY, true);
                         if (null != rendererKey)
                         {
                            rendererKey.Close();
-                           rk.DeleteSubKeyTree("Software\\\\Novell iPrint Renderer\\\\");
+                           rk.DeleteSubKeyTree(Global.RendererConsts.RENDERER_REGISTRY_KEY);
                         }
 
                     }
                 }
                 catch (Exception )
                 {
-                    NativeMethods.MessageBox(IntPtr.Zero, resources.GetString("unistallDeRegisterFailure"), "QuabeVex iPrint Renderer", 0);
+                    NativeMethods.MessageBox(IntPtr.Zero, resources.GetString("unistallDeRegisterFailure"), Global.RendererConsts.RENDERER_TITLE, 0);
                 }
             }
         }

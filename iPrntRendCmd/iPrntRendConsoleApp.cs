@@ -47,113 +47,113 @@ namespace iPrntRendCmd
          
         public void checkErrorCode(int ccode)
         {
-                if (ccode == 5021)
+                if (ccode == Global.GlobalErrors.RENDERER_PRINTER_INFO_RETRIEVE_FAILURE)
                 {
                     Console.WriteLine(resources.GetString("retrievePrintersFailure"));
                     log.Error("iPrntRendConsoleApp: retrievePrintersFailure", new object[] { });
                 }
   
-                if (ccode == 400)
+                if (ccode == Global.GlobalErrors.SERVER_BADREQUEST)
                 {
                     Console.WriteLine(resources.GetString("BadRequest"));
                     log.Error("iPrntRendConsoleApp: Bad Request", new object[] { });
                 }
 
-                else if (ccode == 500)
+                else if (ccode == Global.GlobalErrors.INTERNAL_SERVER_ERROR)
                 {
                     Console.WriteLine(resources.GetString("InternalServerError"));
                     log.Error("iPrntRendConsoleApp: Internal Server Error", new object[] { });
                 }
 
-                else if (ccode == 404)
+                else if (ccode == Global.GlobalErrors.SERVER_NOTFOUND)
                 {
                     Console.WriteLine(resources.GetString("NotFound"));
                     log.Error("iPrntRendConsoleApp: Server Not Found", new object[] { });
                 }
-                else if (ccode == 503)
+                else if (ccode == Global.GlobalErrors.SERVICEUNAVAILABLE)
                 {
                     Console.WriteLine(resources.GetString("ServiceUnavailable"));
                     log.Error("iPrntRendConsoleApp: Service Unavailable", new object[] { });
                 }
 
-                else if (ccode == 5012)
+                else if (ccode == Global.GlobalErrors.RENDERER_ALREADY_REGISTERED)
                 {
                     Console.WriteLine(resources.GetString("alredyregistered"));
                     log.Error("iPrntRendConsoleApp: Renderer Already Registered", new object[] { });
                 }
-                else if (ccode == 5013)
+                else if (ccode == Global.GlobalErrors.RENDERER_REGISTERATION_FAILED_PERS_UPDATE)
                 {
                     Console.WriteLine(resources.GetString("failedUpdatePers"));
                     log.Error("iPrntRendConsoleApp: Renderer registeration failed updated", new object[] { });
                 }
-                else if (ccode == 5016)
+                else if (ccode == Global.GlobalErrors.RENDERER_UNREGISTERATION_FAILED_INVALID_ADDRESS)
                 {
                     Console.WriteLine(resources.GetString("notregistered"));
                     log.Error("iPrntRendConsoleApp: Renderer unregisteration failed invalid address", new object[] { });
                 }
-                else if (ccode == 5015)
+                else if (ccode == Global.GlobalErrors.RENDERER_UNREGISTERATION_FAILED_PERS_UPDATE)
                 {
                     Console.WriteLine(resources.GetString("failedUpdatePers"));
                 }
-                else if (ccode == 5001)
+                else if (ccode == Global.GlobalErrors.RENDERER_INVALID_AUTH_KEY)
                 {
                     Console.WriteLine(resources.GetString("invalidAuthKey"));
                     log.Error("iPrntRendConsoleApp: Renderer invalid authorisation key", new object[] { });
                 }
-                else if (ccode == 8003)
+                else if (ccode == Global.GlobalErrors.SERVICE_REGISTRATION_ACCESS_DENIED)
                 {
                     Console.WriteLine(resources.GetString("accessdenied"));
                     log.Error("iPrntRendConsoleApp: Service registration access denied", new object[] { });
                 }
-                else if (ccode == 8001)
+                else if (ccode == Global.GlobalErrors.SERVICE_REGISTRATION_AUTHENTICATION_FAILED)
                 {
                     Console.WriteLine(resources.GetString("authenticationfailed"));
                     log.Error("iPrntRendConsoleApp: Service registration authentication Failed", new object[] { });
                 }
-                else if (ccode == 8004)
+                else if (ccode == Global.GlobalErrors.SERVICE_REGISTRATION_USERNAME_NULL)
                 {
                     Console.WriteLine(resources.GetString("usernamenull"));
                     log.Error("iPrntRendConsoleApp: service registration null username", new object[] { });
                 }
-                else if (ccode == 8005)
+                else if (ccode == Global.GlobalErrors.SERVICE_REGISTRATION_PASSWORD_NULL)
                 {
                     Console.WriteLine(resources.GetString("passwordnull"));
                     log.Error("iPrntRendConsoleApp: Service Registration null password", new object[] { });
                 }
-                else if (ccode == 6003)
+                else if (ccode == Global.GlobalErrors.PRINTER_INSTALL_FAILED)
                 {
                     Console.WriteLine(resources.GetString("printerInstallFailed"));
                     log.Error("iPrntRendConsoleApp: Printer installation Failed", new object[] { });
                 }
 
-                else if (ccode == 8000)
+                else if (ccode == Global.GlobalErrors.SERVICE_REGISTRATION_GENERIC_ERROR)
                 {
                     Console.WriteLine(resources.GetString("servicereggenerror"));
                     log.Error("iPrntRendConsoleApp: service registration failed", new object[] { });
                 }
-                else if (ccode == 8002)
+                else if (ccode == Global.GlobalErrors.SERVICE_NOT_FOUND)
                 {
                     Console.WriteLine(resources.GetString("servicenotfound"));
                     log.Error("iPrntRendConsoleApp: Service not found", new object[] { });
                 }
-                else if (ccode == 2 || ccode == 8 || ccode == 3 || ccode == 6 || ccode == 4 || ccode == 7 || ccode == 5 || ccode == 14)
+                else if (ccode == (int)WebExceptionStatus.ConnectFailure || ccode == (int)WebExceptionStatus.ConnectionClosed || ccode == (int)WebExceptionStatus.ReceiveFailure || ccode == (int)WebExceptionStatus.RequestCanceled || ccode == (int)WebExceptionStatus.SendFailure || ccode == (int)WebExceptionStatus.ProtocolError || ccode == (int)WebExceptionStatus.PipelineFailure || ccode == (int)WebExceptionStatus.Timeout)
                 {
                     Console.WriteLine(resources.GetString("connectFailure"));
                     log.Error("iPrntRendConsoleApp: WebException connection failure", new object[] { });
                 }
-                else if (ccode == 12 || ccode == 11 || ccode == 13 || ccode == 15 || ccode == 16 || ccode == 17 || ccode == 18 || ccode == 19 || ccode == 20)
+                else if (ccode == (int)WebExceptionStatus.KeepAliveFailure || ccode == (int)WebExceptionStatus.ServerProtocolViolation || ccode == (int)WebExceptionStatus.Pending || ccode == (int)WebExceptionStatus.ProxyNameResolutionFailure || ccode == (int)WebExceptionStatus.UnknownError || ccode == (int)WebExceptionStatus.MessageLengthLimitExceeded || ccode == (int)WebExceptionStatus.CacheEntryNotFound || ccode == (int)WebExceptionStatus.RequestProhibitedByCachePolicy || ccode == (int)WebExceptionStatus.RequestProhibitedByProxy)
                 {
                     Console.WriteLine(resources.GetString("connectionEstablishError"));
                     log.Error("iPrntRendConsoleApp: Connection establish Error", new object[] { });
                 }
 
 
-                else if (ccode == 1)
+                else if (ccode == (int)WebExceptionStatus.NameResolutionFailure)
                 {
                     Console.WriteLine(resources.GetString("nameResolutionFailure"));
                     log.Error("iPrntRendConsoleApp: Name resolution Failure", new object[] { });
                 }
-                else if (ccode == 10)
+                else if (ccode == (int)WebExceptionStatus.SecureChannelFailure)
                 {
                     Console.WriteLine(resources.GetString("secureChannelFailure"));
                     log.Error("iPrntRendConsoleApp: secure Channel Failure", new object[] { });
@@ -161,11 +161,11 @@ namespace iPrntRendCmd
                
 
    
-                 if (ccode == 9)
+                 if (ccode == (int)WebExceptionStatus.TrustFailure)
                 {
                     Console.WriteLine(resources.GetString("trustFailure"));
                 }
-            if (ccode == 11001 || ccode == 11002)
+            if (ccode == Global.GlobalErrors.CRYPTO_ENCRYPTION_ERROR || ccode == Global.GlobalErrors.CRYPTO_DECRYPTION_ERROR)
             {
                 Console.WriteLine(resources.GetString("cryptoerror"));
                 log.Error("iPrntRendConsoleApp: Encryption error", new object[] { });
@@ -196,26 +196,26 @@ namespace iPrntRendCmd
             Console.WriteLine(resources.GetString("checkingConverters"));
 
             int ret = ValidationUtil.checkConverterValidity();
-            if (ret == 9001 || ret == 9007 || ret == 9008 || ret == 9006 || ret == 9002)
+            if (ret == Global.GlobalErrors.APP_OFFICE_NOT_INSTALLED || ret == Global.GlobalErrors.APP_OFFICE_EXCEL_NOT_INSTALLED || ret == Global.GlobalErrors.APP_OFFICE_PPT_NOT_INSTALLED || ret == Global.GlobalErrors.APP_OFFICE_WORD_NOT_INSTALLED || ret == Global.GlobalErrors.APP_OFFICE_UNSUPPORTED_VERSION)
             {
                 Console.WriteLine(resources.GetString("AppsInvalid"));
                 log.Debug("office applications not installed or invalid version", new object[] { });
                 return false;
             }
-            else if (ret == 9003)
+            else if (ret == Global.GlobalErrors.APP_ACROBAT_NOT_INSTALLED)
             {
                 Console.WriteLine(resources.GetString("AdobeInvalid"));
                 log.Debug("checkConverter: Acrobat not installed", new object[] { });
                 return false;
             }
-            else if (ret == 9011)
+            else if (ret == Global.GlobalErrors.APP_PDFTOOL_NOT_INSTALLED)
             {
                 Console.WriteLine(resources.GetString("PDFToolInvalidConfiguration"));
                 log.Debug("checkConverter: PDF tools Invalid Configuration", new object[] { });
                 return false;
             }
 
-            else if (ret == 10002)
+            else if (ret == Global.GlobalErrors.USER_ACCOUNT_ACCESS_FAILED)
             {
                 Console.WriteLine(resources.GetString("userlogonrightcheckFailure"));
                 log.Debug("checkConverter: User don't have permission", new object[] { });
@@ -279,9 +279,9 @@ namespace iPrntRendCmd
         {
             log.Debug("StartWatchDogService: checking iPrint Renderer Monitoring service status", new object[] { });
             int ret = 0;
-            if (!ServiceUtil.CheckServiceStatus("iPrntRendMonitorSrv"))
+            if (!ServiceUtil.CheckServiceStatus(Global.WatchDogServiceName))
             {
-                ret = ServiceUtil.StartService("iPrntRendMonitorSrv");
+                ret = ServiceUtil.StartService(Global.WatchDogServiceName);
                 log.Debug("StartWatchDogService: iPrint Renderer Monitoring service started if it was not running", new object[] { });
             }
 
@@ -296,9 +296,9 @@ namespace iPrntRendCmd
         {
             log.Debug("StopWatchDogService : Stopping iPrint Renderer Monitoring service", new object[] { });
             int ret = 0;
-            if (ServiceUtil.CheckServiceStatus("iPrntRendMonitorSrv"))
+            if (ServiceUtil.CheckServiceStatus(Global.WatchDogServiceName))
             {
-                ret = ServiceUtil.StopService("iPrntRendMonitorSrv");
+                ret = ServiceUtil.StopService(Global.WatchDogServiceName);
             }
 
             if (ret != 0)
@@ -339,7 +339,7 @@ namespace iPrntRendCmd
                     int ret = rendererObj.listRegisteredMobileServers();
                     if (ret != 0)
                     {
-                        if (ret == 5020)
+                        if (ret == Global.GlobalErrors.RENDERER_NO_MOBILE_SERVER_REGISTERED)
                         {
                             Console.WriteLine(resources.GetString("noneserversregistered"));
                         }
@@ -373,7 +373,7 @@ namespace iPrntRendCmd
                     unregisterLocally = false;
                     int retUnreg = rendererObj.UnRegisterMe(args[1], unregisterLocally);
                     
-                    if (retUnreg != 0 && retUnreg != 5016)
+                    if (retUnreg != 0 && retUnreg != Global.GlobalErrors.RENDERER_UNREGISTERATION_FAILED_INVALID_ADDRESS)
                     {
                         Console.WriteLine(resources.GetString("unregisterfailed") + " {0} Error code: {1}", args[1], retUnreg);
                         checkErrorCode(retUnreg);
@@ -439,7 +439,7 @@ namespace iPrntRendCmd
                     try
                     {
                         int retRes = ServiceUtil.StopService(Global.RenderingServiceName);
-                        if (retRes == 0 || retRes == 7001)
+                        if (retRes == 0 || retRes == Global.GlobalErrors.SERVICE_NOT_RUNNING)
                         {
                                 Console.WriteLine(resources.GetString("servicestopped"));
                                 log.Debug("ProcessArguments : iPrint Rendering Service stopped", new object[] { });
@@ -517,22 +517,22 @@ namespace iPrntRendCmd
                         return 1;
                     }
 
-                    Converter findFile = new Converter();
+                    Converter converter = new Converter();
 
                     PrintOptions p = new PrintOptions();
-                    int ccode = findFile.convert(strSrc, p, "", "ps", strDest, null);
+                    int ccode = converter.convert(strSrc, p, "", "ps", strDest, null);
 
                     if (ccode != 0)
                     {
                         Console.WriteLine(resources.GetString("conversionfailed") + (ccode).ToString());
                         log.Debug("ProcessArguments : Converstion Failed", new object[] { });
 
-                        findFile.stop();
+                        converter.stop();
                         return 1;
                     }
                     Console.WriteLine(resources.GetString("conversionsuccess"));
                     Console.WriteLine(resources.GetString("outputfile") + " {0}", strDest);
-                    findFile.stop();
+                    converter.stop();
                     return 0;
                 }
             }
@@ -586,7 +586,7 @@ namespace iPrntRendCmd
                             StartWatchDogService();
                             Console.WriteLine(resources.GetString("servicestarted"));
                         }
-                        else if (retStart == 7002)
+                        else if (retStart == Global.GlobalErrors.SERVICE_ALREADY_RUNNING)
                         {
                             StartWatchDogService();
                             Console.WriteLine(resources.GetString("alreadyrunning"));
@@ -635,7 +635,7 @@ namespace iPrntRendCmd
                             {
                                 Console.WriteLine(resources.GetString("servicestopped"));
                             }
-                            else if (retStop == 7001)
+                            else if (retStop == Global.GlobalErrors.SERVICE_NOT_RUNNING)
                             {
                                 Console.WriteLine(resources.GetString("servicenotrunning"));
                             }
@@ -645,7 +645,7 @@ namespace iPrntRendCmd
                             }
 
                         }
-                        else if(retStop != 7001)
+                        else if(retStop != Global.GlobalErrors.SERVICE_NOT_RUNNING)
                         {
                             Console.WriteLine(resources.GetString("stopfailedTimeout"));
                         }
@@ -673,9 +673,6 @@ namespace iPrntRendCmd
                     int ccode = 0;
 
                     Console.WriteLine(resources.GetString("checkServiceconfig"));
-
-                    var yesOpt = resources.GetString("yesOption");
-                    var yesOptInShort=  resources.GetString("yesOptionInShort");
 
                     if (ServiceUtil.VerifyServiceRunsUserAccount(Global.RenderingServiceName))
                     {
@@ -741,7 +738,7 @@ namespace iPrntRendCmd
                             if (isSecureConfigModifiable)
                             {
                                 // Check for .pfx files in the directory
-                                string[] pfxFileExt = Directory.GetFiles(Global.DIR_LOC + @"Certificates\", "*.p*");
+                                string[] pfxFileExt = Directory.GetFiles(Global.DIR_LOC + Global.certDir, "*.p*");
 
                                 // Ensure only one .pfx file
                                 if (pfxFileExt.Length == 0)
@@ -870,7 +867,7 @@ namespace iPrntRendCmd
                                 RegistryInfo = RegistryInfo.OpenSubKey(Global.RendererConsts.RENDERER_REGISTRY_KEY, true);
                                 if (RegistryInfo != null)
                                 {
-                                    RegistryInfo.SetValue("CurrentVersion", Global.RendererConsts.RENDERER_VERSION.ToString(),
+                                    RegistryInfo.SetValue("CurrentVersion", Global.RendererConsts.RENDERER_VERSION,
                                                           RegistryValueKind.String);
                                 }
                             }
@@ -905,13 +902,13 @@ namespace iPrntRendCmd
                                     {
 
                                         ccode = SystemUtil.checkLogOnAsAServiceRight(userCredentials);
-                                        if (ccode == 10002)
+                                        if (ccode == Global.GlobalErrors.USER_ACCOUNT_ACCESS_FAILED)
                                         {
                                             Console.WriteLine(resources.GetString("userlogonrightcheckFailure"));
                                         }
                                         else
                                         {
-                                            if (ccode == 10001)
+                                            if (ccode == Global.GlobalErrors.USER_ACCOUNT_RIGHTS_MISSING)
                                             {
                                             Console.WriteLine(resources.GetString("userlogonrightsMsg"));
                                              }
@@ -941,13 +938,13 @@ namespace iPrntRendCmd
                                 }
                                 catch (FileLoadException e)
                                 {
-                                    ccode = 8003; 
+                                    ccode = Global.GlobalErrors.SERVICE_REGISTRATION_ACCESS_DENIED;
                                     MyException.DumpException(e);
                                 }
                                 catch (Exception e)
                                 {
                                     MyException.DumpException(e);
-                                    ccode = 8000;
+                                    ccode = Global.GlobalErrors.SERVICE_REGISTRATION_GENERIC_ERROR;
                                 }
 
                                 finally
@@ -961,7 +958,7 @@ namespace iPrntRendCmd
                             }
                             else
                             {
-                                ccode = 8001;
+                                ccode = Global.GlobalErrors.SERVICE_REGISTRATION_AUTHENTICATION_FAILED;
                             }
                         }
 
@@ -969,7 +966,7 @@ namespace iPrntRendCmd
                         {
                             Console.WriteLine(resources.GetString("configdone"));
                         }
-                        else if (ccode != 8006 && ccode != 8007 )
+                        else if (ccode != Global.GlobalErrors.SERVICE_REGISTRATION_USERNAME_INTERRUPTED && ccode != Global.GlobalErrors.SERVICE_REGISTRATION_PASSWORD_INTERRUPTED)
                         {
                             Console.WriteLine(resources.GetString("serviceconfigfailed"));
                             checkErrorCode(ccode);
@@ -988,7 +985,7 @@ namespace iPrntRendCmd
                 if (!checkUserRight())
                 {
                     IRendererLogExt.LogConsole(log, LogLevel.LOG_ERROR, "User does not have Admin Rights. Exiting cleanup.");
-                    NativeMethods.MessageBox(IntPtr.Zero, "User does not have Admin Rights", "QuabeVex iPrint Renderer", 0);
+                    NativeMethods.MessageBox(IntPtr.Zero, "User does not have Admin Rights", Global.RendererConsts.RENDERER_TITLE, 0);
                     return 1;
                 }
                 else

@@ -14,7 +14,7 @@ class iPrntRendConsoleAppMain
     log.Debug("Console App Main(): Getting the local machine locale setting");
 	Thread.CurrentThread.CurrentUICulture = CultureInfo.CurrentCulture;
 
-    RendererLogManager.Configure(Global.DIR_LOC + "conf\\");
+    RendererLogManager.Configure(Global.DIR_LOC + Global.confDir);
 	iPrntRendConsoleApp cApp = new iPrntRendConsoleApp();
     if (args.Length == 0) 
 			{
@@ -24,7 +24,7 @@ class iPrntRendConsoleAppMain
 	else 
       {
 		ConfigProperties config = ConfigProperties.Instance;
-		config.load(Global.DIR_LOC + "conf\\iPrintRenderer.conf");
+		config.load(Global.DIR_LOC + Global.confDir + Global.confFileName);
 	  log.Debug("Console App Main(): Testing logging infrastructure");
 	  exitVal = cApp.ProcessArguments(args);
 	  if (exitVal == -1)
