@@ -85,7 +85,7 @@ namespace iPrntRenderer
                     
                     if (!word.ValidVersion()) 
                     {
-                        initResult = 9002;
+                        initResult = Global.GlobalErrors.APP_OFFICE_UNSUPPORTED_VERSION;
                         log.Debug("Office Version Not supported");
                         return;
                     }
@@ -100,7 +100,7 @@ namespace iPrntRenderer
                 catch (UnauthorizedAccessException e)
                 {
                     MyException.DumpException(e);
-                    initResult = 10002;
+                    initResult = Global.GlobalErrors.USER_ACCOUNT_ACCESS_FAILED;
                     if (word != null)
                     {
                         word.shutdownApplication();
@@ -111,7 +111,7 @@ namespace iPrntRenderer
                 catch (Exception e)
                 {
                     MyException.DumpException(e);
-                    initResult = 9006;
+                    initResult = Global.GlobalErrors.APP_OFFICE_WORD_NOT_INSTALLED;
                     if (word != null)
                     {
                         word.shutdownApplication();
@@ -132,7 +132,7 @@ namespace iPrntRenderer
                     
                     if (!versionsChecked && !excel.ValidVersion()) 
                     {
-                        initResult = 9002;
+                        initResult = Global.GlobalErrors.APP_OFFICE_UNSUPPORTED_VERSION;
                         log.Debug("Office Version Not supported");
                         return;
                     }
@@ -152,7 +152,7 @@ namespace iPrntRenderer
                 catch (UnauthorizedAccessException e)
                 {
                     MyException.DumpException(e);
-                    initResult = 10002;
+                    initResult = Global.GlobalErrors.USER_ACCOUNT_ACCESS_FAILED;
                     if (excel != null)
                     {
                         excel.shutdownApplication();
@@ -163,7 +163,7 @@ namespace iPrntRenderer
                 catch (Exception e)
                 {
                     MyException.DumpException(e);
-                    initResult = 9007;
+                    initResult = Global.GlobalErrors.APP_OFFICE_EXCEL_NOT_INSTALLED;
                     if (excel != null)
                     {
                         excel.shutdownApplication();
@@ -183,7 +183,7 @@ namespace iPrntRenderer
                     
                     if (!versionsChecked && !powerPoint.ValidVersion()) 
                     {
-                        initResult = 9002;
+                        initResult = Global.GlobalErrors.APP_OFFICE_UNSUPPORTED_VERSION;
                         log.Debug("Office Version Not supported");
                         return;
                     }
@@ -203,7 +203,7 @@ namespace iPrntRenderer
                 catch (UnauthorizedAccessException e)
                 {
                     MyException.DumpException(e);
-                    initResult = 10002;
+                    initResult = Global.GlobalErrors.USER_ACCOUNT_ACCESS_FAILED;
                     if (powerPoint != null)
                     {
                         powerPoint.shutdownApplication();
@@ -214,7 +214,7 @@ namespace iPrntRenderer
                 catch (Exception e)
                 {
                     MyException.DumpException(e);
-                    initResult = 9008;
+                    initResult = Global.GlobalErrors.APP_OFFICE_PPT_NOT_INSTALLED;
                     if (powerPoint != null)
                     {
                         powerPoint.shutdownApplication();
@@ -249,7 +249,7 @@ namespace iPrntRenderer
                 catch (UnauthorizedAccessException e)
                 {
                     MyException.DumpException(e);
-                    initResult = 10002;
+                    initResult = Global.GlobalErrors.USER_ACCOUNT_ACCESS_FAILED;
                     if (adobeReader != null)
                     {
                         adobeReader.shutdownApplication();
@@ -260,7 +260,7 @@ namespace iPrntRenderer
                 catch (Exception e)
                 {
                     MyException.DumpException(e);
-                    initResult = 9003;
+                    initResult = Global.GlobalErrors.APP_ACROBAT_NOT_INSTALLED;
                     if (adobeReader != null)
                     {
                         adobeReader.shutdownApplication();
@@ -292,13 +292,13 @@ namespace iPrntRenderer
                 catch (UnauthorizedAccessException e)
                 {
                     MyException.DumpException(e);
-                    initResult = 10002;
+                    initResult = Global.GlobalErrors.USER_ACCOUNT_ACCESS_FAILED;
                     return;
                 }
                 catch (Exception e)
                 {
                     MyException.DumpException(e);
-                    initResult = 9011;
+                    initResult = Global.GlobalErrors.APP_PDFTOOL_NOT_INSTALLED;
                     return;
                 }
             }
@@ -324,7 +324,7 @@ namespace iPrntRenderer
                 catch (UnauthorizedAccessException e)
                 {
                     MyException.DumpException(e);
-                    initResult = 10002;
+                    initResult = Global.GlobalErrors.USER_ACCOUNT_ACCESS_FAILED;
                     if (xps != null)
                     {
                         xps.shutdownApplication();
@@ -335,7 +335,7 @@ namespace iPrntRenderer
                 catch (Exception e)
                 {
                     MyException.DumpException(e);
-                    initResult = 9009;
+                    initResult = Global.GlobalErrors.APP_OFFICE_XPS_NOT_INSTALLED;
                     if (xps != null)
                     {
                         xps.shutdownApplication();
@@ -354,13 +354,13 @@ namespace iPrntRenderer
             catch (UnauthorizedAccessException e)
             {
                 MyException.DumpException(e);
-                initResult = 10002;
+                initResult = Global.GlobalErrors.USER_ACCOUNT_ACCESS_FAILED;
                 return;
             }
             catch (Exception e)
             {
                 MyException.DumpException(e);
-                initResult = 9000;
+                initResult = Global.GlobalErrors.APP_GENERIC_ERROR;
                 return;
             }
         }
@@ -375,13 +375,13 @@ namespace iPrntRenderer
                     if (excel == null) 
                     {
                         log.Error("MS excel instance is null, MS Excel might not be installed or has stopped working, Restart windows rendering service.");
-                        return 9007;
+                        return Global.GlobalErrors.APP_OFFICE_EXCEL_NOT_INSTALLED;
                     }
                     else if (!MSExcel.isAppValid()) 
                     {
 
                         log.Error("Installed MS excel version is older or unsupported");
-                        return 9002;
+                        return Global.GlobalErrors.APP_OFFICE_UNSUPPORTED_VERSION;
                     }
                 }
 
@@ -390,12 +390,12 @@ namespace iPrntRenderer
                     if (word == null) 
                     {
                         log.Error("MS word instance is null, MS word might not be installed or has stopped working, Restart windows rendering service.");
-                        return 9006;
+                        return Global.GlobalErrors.APP_OFFICE_WORD_NOT_INSTALLED;
                     }
                     else if (!MSWord.isAppValid()) 
                     {
                         log.Error("Installed MS word version is older or unsupported");
-                        return 9002;
+                        return Global.GlobalErrors.APP_OFFICE_UNSUPPORTED_VERSION;
                     }
                 }
 
@@ -404,12 +404,12 @@ namespace iPrntRenderer
                     if (powerPoint == null) 
                     {
                         log.Error("MS powerPoint instance is null, MS powerPoint might not be installed or has stopped working, Restart windows rendering service.");
-                        return 9008;
+                        return Global.GlobalErrors.APP_OFFICE_PPT_NOT_INSTALLED;
                     }
                     else if (!MSPowerPoint.isAppValid()) 
                     {
                         log.Error("Installed MS powerpoint version is older or unsupported");
-                        return 9002;
+                        return Global.GlobalErrors.APP_OFFICE_UNSUPPORTED_VERSION;
                     }
                 }
 
@@ -420,12 +420,12 @@ namespace iPrntRenderer
                     if (adobeReader == null) 
                     {
                         log.Error("Adobe Acrobat instance is null,Adobe Acrobat might not be installed or has stopped working, Restart windows rendering service.");
-                        return 9003;
+                        return Global.GlobalErrors.APP_ACROBAT_NOT_INSTALLED;
                     }
                     else if (!AdobeAcrobat.isAppValid()) 
                     {
                         log.Error("Adobe acrobat is not uninstalled or installed version is unsupported..");
-                        return 9003;
+                        return Global.GlobalErrors.APP_ACROBAT_NOT_INSTALLED;
                     }
                 }
 
@@ -435,7 +435,7 @@ namespace iPrntRenderer
                     if (!PDFRenderApp.isAppValid()) 
                     {
                         log.Error("Inbuild PDF renderer may not be configured correctly.");
-                        return 9011;
+                        return Global.GlobalErrors.APP_PDFTOOL_NOT_INSTALLED;
                     }
                 }
 
@@ -445,7 +445,7 @@ namespace iPrntRenderer
                     if (xps == null) 
                     {
                         log.Error("MS XPS instance is null, MS XPS might not be installed or has stopped working, Restart windows rendering service.");
-                        return 9009;
+                        return Global.GlobalErrors.APP_OFFICE_XPS_NOT_INSTALLED;
                     }
                 }
 
@@ -458,19 +458,19 @@ namespace iPrntRenderer
                 if (checkBusyErrorCode(e.Message))
                 {
                    log.Info("Applications looks to be busy at this point, but not a major problem. Lets continue");
-                   return 9005;
+                   return Global.GlobalErrors.APP_BUSY;
                 }
                 else
                 {
                     MyException.DumpException(e);
-                    return 9000;
+                    return Global.GlobalErrors.APP_GENERIC_ERROR;
                 }
             }
             catch (Exception e)
             {
                 log.Error("Got exception while validating apps");
                 MyException.DumpException(e);
-                return 9000;
+                return Global.GlobalErrors.APP_GENERIC_ERROR;
             }
         }
 
@@ -486,9 +486,9 @@ namespace iPrntRenderer
                     string extension = Path.GetExtension(fileName);
                     if (!String.IsNullOrEmpty(extension))
                     {
-                        string extension2 = extension.Substring(1);
-                        log.Warn("convert(): format is null and file extension is " + extension2);
-                        app = resolveAppType(extension2);
+                        string extensionWithoutDot = extension.Substring(1);
+                        log.Warn("convert(): format is null and file extension is " + extensionWithoutDot);
+                        app = resolveAppType(extensionWithoutDot);
                     }
                     else
                     {
@@ -569,9 +569,9 @@ namespace iPrntRenderer
                 string extension = Path.GetExtension(fileNameWithPath);
                 if (!String.IsNullOrEmpty(extension))
                 {
-                    string extension2 = extension.Substring(1);
-                    log.Warn("convert(): format is null and file extension is " + extension2);
-                    app = resolveAppType(extension2);
+                    string extensionWithoutDot = extension.Substring(1);
+                    log.Warn("convert(): format is null and file extension is " + extensionWithoutDot);
+                    app = resolveAppType(extensionWithoutDot);
                 }
                 else
                 {
@@ -598,14 +598,14 @@ namespace iPrntRenderer
                 catch (Exception e)
                 {
                     MyException.DumpException(e);
-                    convResult = 3000;
+                    convResult = Global.GlobalErrors.CONVERTER_GENERIC_ERROR;
                 }
 
             }
 
             log.Info("convert(): Conversion result = " + convResult.ToString());
 
-            if (convResult == 3005)
+            if (convResult == Global.GlobalErrors.CONVERTER_RENDERING_ERROR_RETRY)
             {
                 // Lets restart application.
                 log.Info("convert(): Got retry error, lets see if we need to restart");
@@ -661,9 +661,9 @@ namespace iPrntRenderer
                 string extension = Path.GetExtension(fileNameWithPath);
                 if (!String.IsNullOrEmpty(extension))
                 {
-                    string extension2 = extension.Substring(1);
-                    log.Warn("convert(): format is null and file extension is " + extension2);
-                    app = resolveAppType(extension2);
+                    string extensionWithoutDot = extension.Substring(1);
+                    log.Warn("convert(): format is null and file extension is " + extensionWithoutDot);
+                    app = resolveAppType(extensionWithoutDot);
                 }
                 else
                 {
@@ -687,7 +687,7 @@ namespace iPrntRenderer
                 catch (Exception e)
                 {
                     MyException.DumpException(e);
-                    convResult = 3000;
+                    convResult = Global.GlobalErrors.CONVERTER_GENERIC_ERROR;
                 }
             }
 
@@ -901,14 +901,14 @@ namespace iPrntRenderer
                 {
                     if(converterRefCB != null)
                     {
-                        converterRefCB(3005, "", null);
+                        converterRefCB(Global.GlobalErrors.CONVERTER_RENDERING_ERROR_RETRY, "", null);
                         converterRefCB = null;
                     }   
                 }   
                 log.Info("troubleShootConverter : Current app in use is :" + currentAppInUse.ToString());
                 if (currentAppInUse == Global.AppType.ACROBAT)
                 {
-                    SystemUtil.KillProcess("Acrobat");
+                    SystemUtil.KillProcess(Global.ACROBAT_PROCESS_NAME);
                     log.Debug("troubleShootConverter : Current app in use is Acrobat");
                 }
                 else if (currentAppInUse == Global.AppType.MSWORD)

@@ -48,13 +48,13 @@ namespace iPrntRenderer
                         log.Debug("ConverteredJobPushThreadFn: converted job submitted successfully. Job Name:" +
                             jobToProc.docName + " Job ID :" + jobToProc.jobId);
                     }
-                    else if (retVal == 64)
+                    else if (retVal == Global.GlobalErrors.JOB_MANAGER_UNKNOWN_JOB)
                     {
                         log.Error("ConverteredJobPushThreadFn: Failed to submit converted job. Server didn't recongnize the job, lets make the job junk. Job Name:" +
                             jobToProc.docName + " Job ID :" + jobToProc.jobId);
                         jobToProc.changeJobState(JobState.SUBMIT_FAILED);
                     }
-                    else if (retVal == 13001)
+                    else if (retVal == Global.GlobalErrors.FILE_NOT_FOUND_ERROR)
                     {
                         log.Error("ConverteredJobPushThreadFn: Failed to submit converted job. Couldn't locate converted file. Job Name:" +
                             jobToProc.docName + " Job ID :" + jobToProc.jobId);

@@ -50,7 +50,7 @@ namespace iPrntRenderer
                             log.Debug("FailedJobStatusThreadFn: status of conversion failed job submitted successfully. Job Name:" +
                                 jobToProc.docName + " Job ID :" + jobToProc.jobId);
                         }
-                        else if (retVal == 64)
+                        else if (retVal == Global.GlobalErrors.JOB_MANAGER_UNKNOWN_JOB)
                         {
                             log.Error("FailedJobStatusThreadFn: Failed to submit status of conversion failed job. Server didn't recongnize the job, lets make the job junk. Job Name:" +
                                 jobToProc.docName + " Job ID :" + jobToProc.jobId);

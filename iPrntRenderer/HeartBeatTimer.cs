@@ -16,7 +16,7 @@ namespace iPrntRenderer
         public void start(Object HandleState)
         {
             this.HeartBeatThreadHelperWaithandle = (ManualResetEvent)HandleState;
-			this.aTimer = new System.Timers.Timer(20000);
+			this.aTimer = new System.Timers.Timer(Global.TimeConsts.HEARTBEAT_WAIT);
 
 			// Hook up the Elapsed event for the timer. 
 			this.aTimer.Elapsed += new ElapsedEventHandler(_timer_Elapsed);
@@ -31,7 +31,7 @@ namespace iPrntRenderer
 			    this.aTimer.Stop();
             this.bIsEnabled = false;
             if(this.HeartBeatThreadHelperWaithandle != null)
-                this.HeartBeatThreadHelperWaithandle.WaitOne(130000);
+                this.HeartBeatThreadHelperWaithandle.WaitOne(Global.TimeConsts.THREADS_WAIT_TIMEOUT);
 		}
 
         public void resumeHeartBeat()
@@ -55,7 +55,7 @@ namespace iPrntRenderer
                 {
                     return;
                 }
-                this.HeartBeatThreadHelperWaithandle.WaitOne(130000);
+                this.HeartBeatThreadHelperWaithandle.WaitOne(Global.TimeConsts.THREADS_WAIT_TIMEOUT);
                 this.HeartBeatThreadHelperWaithandle.Reset();
 
                 if (this.bIsEnabled == false)

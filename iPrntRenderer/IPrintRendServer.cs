@@ -115,13 +115,13 @@ namespace iPrntRenderer
                 }
                 catch (FileLoadException ex)
                 {
-                    resultStatus.errorCode = 8003;
+                    resultStatus.errorCode = Global.GlobalErrors.SERVICE_REGISTRATION_ACCESS_DENIED;
                     MyException.DumpException(ex);
                 }
                 catch (Exception ex)
                 {
                     MyException.DumpException(ex);
-                    resultStatus.errorCode = 8000;
+                    resultStatus.errorCode = Global.GlobalErrors.SERVICE_REGISTRATION_GENERIC_ERROR;
                 }
                 finally
                 {

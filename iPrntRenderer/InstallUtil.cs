@@ -57,7 +57,7 @@ namespace iPrntRenderer
                 {
                     try
                     {
-                        ServiceUtil.StopService("iPrntRendMonitorSrv");
+                        ServiceUtil.StopService(Global.WatchDogServiceName);
                         ServiceUtil.StopService(Global.RenderingServiceName);
                     }
                     catch (Exception ex)
@@ -91,16 +91,16 @@ namespace iPrntRenderer
         {
             int totalTime = 0;
             bool filesDeleted = false;
-            while (totalTime < 90000 && filesDeleted == false)
+            while (totalTime < Global.TimeConsts.UNINSTALLER_WAIT && filesDeleted == false)
             {
                 try
                 {
-                    foreach (String DelFile in Directory.GetFiles(Global.DIR_LOC + "Certificates\\", "*_cert.cer"))
+                    foreach (String DelFile in Directory.GetFiles(Global.DIR_LOC + Global.certDir, "*_cert.cer"))
                     {
                         File.Delete(DelFile);
                     }
 
-                    foreach (String DelFile in Directory.GetFiles(Global.DIR_LOC + "jobs\\", "*.*"))
+                    foreach (String DelFile in Directory.GetFiles(Global.DIR_LOC + Global.jobsDir, "*.*"))
                     {
                         File.Delete(DelFile);
                     }
@@ -108,12 +108,12 @@ namespace iPrntRenderer
                     File.Delete(Global.RendererConsts.RENDERER_DB);
                     File.Delete(Global.RendererConsts.RENDERER_DRIVERS_DB);
 
-                    foreach (String DelFile in Directory.GetFiles(Global.DIR_LOC + "log\\", "*.*log*"))
+                    foreach (String DelFile in Directory.GetFiles(Global.DIR_LOC + Global.logDir, "*.*log*"))
                     {
                         File.Delete(DelFile);
                     }
 
-                    FileUtil.DeleteFilesFromDirectory(Global.DIR_LOC + "drivers\\");
+                    FileUtil.DeleteFilesFromDirectory(Global.DIR_LOC + Global.driversDir);
 
                     if (Registry.LocalMachine.OpenSubKey(Global.iPrintClientMain, true) != null && String.Compare(Registry.GetValue(Global.iPrintClient, Global.iPrintClientVersion, "none").ToString(), "none") == 0)
                     {
@@ -126,7 +126,7 @@ namespace iPrntRenderer
                     Registry.CurrentUser.DeleteSubKeyTree(Global.iPrintClientPDFTools);
                     filesDeleted = true;
                 }
-                catch (Exception) { Thread.Sleep(5000); totalTime += 5000; }
+                catch (Exception) { Thread.Sleep(Global.TimeConsts.UNINSTALLER_TIMEOUT_ICREMENT); totalTime += Global.TimeConsts.UNINSTALLER_TIMEOUT_ICREMENT; }
             }
         }
 
@@ -139,7 +139,7 @@ namespace iPrntRenderer
             {
                 try
                 {
-                    RendererLogManager.Configure(Global.DIR_LOC + "conf\\");
+                    RendererLogManager.Configure(Global.DIR_LOC + Global.confDir);
                     Renderer renderer = Renderer.Instance;
                     renderer.getRegisteredServersList();
                     renderer.getInstalledDriversList();
@@ -151,8 +151,8 @@ namespace iPrntRenderer
                     renderer.rebuildPersistentList();
                     renderer.rebuildDriversPersistentList();
                     RegistryKey HKLM = Registry.LocalMachine;
-                    if (HKLM.OpenSubKey("Software\\\\Novell iPrint Renderer\\\\", true) != null)
-                        HKLM.DeleteSubKeyTree("Software\\\\Novell iPrint Renderer\\\\");
+                    if (HKLM.OpenSubKey(Global.RendererConsts.RENDERER_REGISTRY_KEY, true) != null)
+                        HKLM.DeleteSubKeyTree(Global.RendererConsts.RENDERER_REGISTRY_KEY);
                 }
                 catch (Exception ex)
                 {

@@ -26,7 +26,7 @@ namespace iPrntRenderer
                 log.Debug("JobConverterThreadFn : Job has been converted to print ready format");
                 jobToProc.convertedJobURI = convertedPath;
             }
-            else if (errorCode == 3005)
+            else if (errorCode == Global.GlobalErrors.CONVERTER_RENDERING_ERROR_RETRY)
             {
                 if (jobToProc.conversionRetryCountLeft > 0)
                 {
@@ -65,7 +65,7 @@ namespace iPrntRenderer
             try
             {
                 Converter_callback convDelege = new Converter_callback(setConversionResult);
-                String jobFilePath = Global.DIR_LOC + "jobs\\"+ jobToProc.docName;
+                String jobFilePath = Global.DIR_LOC + Global.jobsDir + jobToProc.docName;
 
                 log.Debug("JobConverterThreadFn : calling converter....");
                 myConverterRef.convert(jobFilePath, jobToProc.printingOptions, jobToProc.format, "ps", convDelege);     

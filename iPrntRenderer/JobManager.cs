@@ -45,7 +45,7 @@ namespace iPrntRenderer
                     return;
                 }
                 Rest rClient = new Rest(pairedMobileServerObj.ServerDNS);
-                if (JobList.Count <2 && rClient.GetNextJob(pairedMobileServerObj, ref inJob))
+                if (JobList.Count < Global.JOB_PULL_LIMIT && rClient.GetNextJob(pairedMobileServerObj, ref inJob))
                 {
                     pairedMobileServerObj.ServerStatusCount = Global.MobileServerStatusConst.ACTIVE_SERV_COUNT;
 
@@ -90,11 +90,11 @@ namespace iPrntRenderer
             converterManagerObj.reloadConverter();
 
             //performincg initial directory cleanup for uncleared jobs
-            FileUtil.DeleteFilesFromDirectory(Global.DIR_LOC + "jobs\\");
+            FileUtil.DeleteFilesFromDirectory(Global.DIR_LOC + Global.jobsDir);
             while (!stopJobManagerThread)
             {
                 //Keep on resending singal to service watchdog
-                ServiceUtil.SendCustomSignalToService("iPrntRendMonitorSrv", 130);
+                ServiceUtil.SendCustomSignalToService(Global.WatchDogServiceName, (int)Global.ServiceCustomCommands.JOBMGR_RUNNING_OK);
 
                 bool jobSentForConversion = false;
 
@@ -104,7 +104,7 @@ namespace iPrntRenderer
                     log.Error("WinRenderer is not in good health, lets pause the hearbeat for now");
                     rendererObj.PauseHeartbeat();
                     log.Fatal("Exiting");
-                    System.Threading.Thread.Sleep(2000);
+                    System.Threading.Thread.Sleep(Global.TimeConsts.JOBMGR_WAIT);
                     continue;
                 }
                 log.Debug("Lets resume heartbeat if paused earlier");
@@ -209,7 +209,7 @@ namespace iPrntRenderer
                         rendererObj.PauseHeartbeat();
                     }
                 }
-                System.Threading.Thread.Sleep(2000);
+                System.Threading.Thread.Sleep(Global.TimeConsts.JOBMGR_WAIT);
 
                 /* if submitted job is there , delete it now */
                 lock (JobList)
@@ -225,11 +225,11 @@ namespace iPrntRenderer
                             }
                             log.Info("JobManagementThreadFn: job in submitted state, lets delete it fom queue.");
                             log.Info("JobManagementThreadFn: job Name " + JobList[i].docName + " job state " + JobList[i].state.ToString());                            
-                            string localPath = Global.DIR_LOC + "jobs\\" + JobList[i].docName;
+                            string localPath = Global.DIR_LOC + Global.jobsDir + JobList[i].docName;
 
                             try
                             {
-                                if (IsInsideFolder(localPath, Global.DIR_LOC + "jobs\\") && System.IO.File.Exists(localPath))
+                                if (IsInsideFolder(localPath, Global.DIR_LOC + Global.jobsDir) && System.IO.File.Exists(localPath))
                                 {
                                     try
                                     {
@@ -276,9 +276,9 @@ namespace iPrntRenderer
             /*
              * Lets send a stop signal to service monitor so that it doesnt restart me
              */
-            ServiceUtil.SendCustomSignalToService("iPrntRendMonitorSrv", 129);
+            ServiceUtil.SendCustomSignalToService(Global.WatchDogServiceName, (int)Global.ServiceCustomCommands.JOBMGR_STOPPED);
             //performincg cleanup for jobs dir
-            FileUtil.DeleteFilesFromDirectory(Global.DIR_LOC + "jobs\\");
+            FileUtil.DeleteFilesFromDirectory(Global.DIR_LOC + Global.jobsDir);
 
             converterManagerObj.stopConverter();
             JobManagerWaithandle.Set();

@@ -82,7 +82,7 @@ namespace iPrntRenderer
         {
             // Opens the key only to test that it exists and closes it at once. The later check
             // reads the local reference, which Close does not set to null.
-            RegistryKey appPath = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\excel.exe");
+            RegistryKey appPath = Registry.LocalMachine.OpenSubKey(Global.MSEXCEL_REGKEY);
             if (appPath != null)
                 appPath.Close();
 

@@ -75,7 +75,7 @@ namespace iPrntRenderer
         public static bool isAppValid()
         {
             // Only tests that the key exists; it is closed at once.
-            RegistryKey appPath = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\powerpnt.exe");
+            RegistryKey appPath = Registry.LocalMachine.OpenSubKey(Global.MSPOWERPOINT_REGKEY);
             if (appPath != null)
                 appPath.Close();
 

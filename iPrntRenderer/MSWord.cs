@@ -53,7 +53,7 @@ namespace iPrntRenderer
 
         public static bool isAppValid()
         {
-            RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\App Paths\\Winword.exe");
+            RegistryKey key = Registry.LocalMachine.OpenSubKey(Global.MSWORD_REGKEY);
             if (key != null)
                 key.Close();
             
@@ -71,7 +71,7 @@ namespace iPrntRenderer
                 log.Warn("Error while shutting down word, may be already down.");
             }
 
-            SystemUtil.KillProcess("WINWORD");
+            SystemUtil.KillProcess(Global.MSWORD_PROCESS_NAME);
             word = null;
         }
 
@@ -99,7 +99,7 @@ namespace iPrntRenderer
             {
                 if (!ps.ChangePrinterSetting(word.ActivePrinter, po))
                 {
-                    retVal = 3004;
+                    retVal = Global.GlobalErrors.CONVERTER_PRINTING_OPTIONS_ERROR;
                     log.Error("renderDoc(): FAILED to change the printer settings.");
                 }
 
@@ -123,7 +123,7 @@ namespace iPrntRenderer
                 if (aDoc == null)
                 {
                     log.Error("renderDoc(): Failure to open the file.");
-                    return 3001;
+                    return Global.GlobalErrors.CONVERTER_JOBFILE_OPEN_ERROR;
                 }
 
                 try
@@ -161,7 +161,7 @@ namespace iPrntRenderer
                 }
                 catch (Exception e)
                 {
-                    retVal = 3004;
+                    retVal = Global.GlobalErrors.CONVERTER_PRINTING_OPTIONS_ERROR;
                     MyException.DumpException(e);
                     log.Error("renderDoc(): FAILED to change the page size.Ignoring");
                 }
@@ -190,7 +190,7 @@ namespace iPrntRenderer
 
                 PrinterNotify pn = new PrinterNotify(word.ActivePrinter);
 
-                if (po.pageRange.Equals("all"))
+                if (po.pageRange.Equals(Global.OptionsConsts.PAGERANGE_ALL))
                 {
                     log.Info("renderDoc(): printing all pages");
                     conversionState = Global.ConversionState.CONVERTING;
@@ -212,25 +212,25 @@ namespace iPrntRenderer
                 if (pn.NotifyJobEnd() != 0)
                 {
                     log.Error("renderDoc(): Failed to get proper notifications, marking the job for retry later on.");
-                    retVal = 3005;
+                    retVal = Global.GlobalErrors.CONVERTER_RENDERING_ERROR_RETRY;
                 }
             }
             catch (InvalidCastException e)
             {
                 log.Error("renderDoc(): InvalidCastException COM exception, marking the job for retry later on.");
                 MyException.DumpException(e);
-                retVal = 3005;
+                retVal = Global.GlobalErrors.CONVERTER_RENDERING_ERROR_RETRY;
             }
             catch (COMException e)
             {
                 log.Error("renderDoc(): COM exception, marking the job for retry later on.");
                 MyException.DumpException(e);
-                retVal = 3005;
+                retVal = Global.GlobalErrors.CONVERTER_RENDERING_ERROR_RETRY;
             }
             catch (Exception e)
             {
                 MyException.DumpException(e);
-                retVal = 3002;
+                retVal = Global.GlobalErrors.CONVERTER_RENDERING_ERROR;
             }
 
             // Close the file
@@ -269,7 +269,7 @@ namespace iPrntRenderer
             catch (Exception e)
             {
                 MyException.DumpException(e);
-                retVal = 3001;
+                retVal = Global.GlobalErrors.CONVERTER_JOBFILE_OPEN_ERROR;
                 if (aDoc != null)
                 {
                     object saveChanges = WdSaveOptions.wdDoNotSaveChanges;

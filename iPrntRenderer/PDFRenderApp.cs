@@ -53,7 +53,7 @@ namespace iPrntRenderer
             {
                 log.Error("PDFRenderApp::renderDoc(): The inbuilt PDF Renderer:renderDoc(): Failed to render pdf file", new string[] { });
                 MyException.DumpException(ex);
-                rc = 3002;
+                rc = Global.GlobalErrors.CONVERTER_RENDERING_ERROR;
             }
 
             conversionState = Global.ConversionState.CONV_DONE;

@@ -46,7 +46,7 @@ namespace iPrntRenderer
             this.rendererState = RendererState.PRE_CREATION;
           else
           {
-            this.errorCode = 2010;
+            this.errorCode = Global.GlobalErrors.UNCONSTRUCTUED_RENDERER;
           }
         }
         public ProxyRenderer()

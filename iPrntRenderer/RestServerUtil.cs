@@ -80,7 +80,7 @@ namespace iPrntRenderer
             WindowsPrincipal principal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
             if (!principal.IsInRole(WindowsBuiltInRole.Administrator))
             {
-                stat.errorCode = 10005;
+                stat.errorCode = Global.GlobalErrors.USER_ACCOUNT_ADMIN_RIGHTS_MISSING;
                 stat.errorDesc = resources.GetString("noAdminRight");
                 log.Debug("RestServerutil :  User don't have admin Right");
                 return stat;

@@ -10,6 +10,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Resources;
 using System.ServiceProcess;
 using iPrntRendResources.Properties;
@@ -37,7 +38,7 @@ namespace iPrntRenderer
             }
             else
             {
-                log.Error("MS office version is older or unsupported", Array.Empty<object>());
+                log.Error("MS office version is older or unsupported");
                 return false;
             }
         }
@@ -77,19 +78,19 @@ namespace iPrntRenderer
             }
             // This fixed 15-second pause delays the start attempt and holds the lock the whole
             // time, so the method can block callers for at least that long.
-            System.Threading.Thread.Sleep(15000);
+            System.Threading.Thread.Sleep(Global.TimeConsts.SPOOLER_RESTART_WAIT_TIME);
 
             try
             {
-                log.Info("The print spooler is not running, trying to start the print spooler.", Array.Empty<object>());
+                log.Info("The print spooler is not running, trying to start the print spooler.");
                 printSpoolerService.Start();
-                log.Info("The print spooler started successfully.", Array.Empty<object>());
+                log.Info("The print spooler started successfully.");
                 printSpoolerService.Release();
                 return true;
             }
             catch (Exception e)
             {
-                log.Fatal("spooler is not running and renderer is unable to start the spooler", Array.Empty<object>());
+                log.Fatal("spooler is not running and renderer is unable to start the spooler");
                 MyException.DumpException(e);
                 printSpoolerService.Release();
                 return false;
@@ -109,29 +110,29 @@ namespace iPrntRenderer
                 printSpoolerService.TryAndLock();                
                 if (printSpoolerService.CheckStatus())
                 {
-                    log.Info("The print spooler is running, lets stop it.", Array.Empty<object>());
+                    log.Info("The print spooler is running, lets stop it.");
                     printSpoolerService.Stop();
                     // Waits 15 seconds after Stop before files are deleted, since the spooler may
                     // still hold them open.
-                    System.Threading.Thread.Sleep(15000);
+                    System.Threading.Thread.Sleep(Global.TimeConsts.SPOOLER_RESTART_WAIT_TIME);
                 }
                 // The relative path is resolved against the process's current directory.
-                foreach (string file in System.IO.Directory.GetFiles("spool\\PRINTERS"))
+                foreach (string file in System.IO.Directory.GetFiles(Global.printersSpoolDir))
                 {
                     // Each delete has its own try block, so one file that cannot be removed is
                     // logged and skipped without stopping the cleanup of the others.
                     try
                     {
                         File.Delete(file);
-                        log.Debug("Hung Files " + file + " in Spooler Deleted", Array.Empty<object>());
+                        log.Debug("Hung Files " + file + " in Spooler Deleted");
                     }
                     catch (Exception e2)
                     {
-                        log.Warn("Error while delete file" + file + "from spool area", Array.Empty<object>());
+                        log.Warn("Error while delete file" + file + "from spool area");
                         MyException.DumpException(e2);
                     }
                 }
-                log.Info("Start the print spooler.", Array.Empty<object>());
+                log.Info("Start the print spooler.");
                 // Start runs even when nothing was stopped, so it can also throw if the spooler is
                 // already running, which sends control to the catch.
                 printSpoolerService.Start();
@@ -140,7 +141,7 @@ namespace iPrntRenderer
             }
             catch (Exception e)
             {
-                log.Fatal("Exception while restarting spooler.", Array.Empty<object>());
+                log.Fatal("Exception while restarting spooler.");
                 MyException.DumpException(e);
                 printSpoolerService.Release();
                 return false;
@@ -156,13 +157,13 @@ namespace iPrntRenderer
             
             if (checkConverterValidity() != 0)
             {
-                log.Fatal("Applications error", Array.Empty<object>());
-                return 9000;
+                log.Fatal("Applications error");
+                return Global.GlobalErrors.APP_GENERIC_ERROR;
             }
             if (!checkSpoolerValidity())
             {
-                log.Fatal("Spooler is down or having some problem", Array.Empty<object>());
-                return 12000;
+                log.Fatal("Spooler is down or having some problem");
+                return Global.GlobalErrors.SPOOLER_ERROR;
             }
             return 0;
         }
@@ -175,100 +176,100 @@ namespace iPrntRenderer
             string errMsg = string.Empty;
             switch (ccode)
             {
-                case 400:
+                case Global.GlobalErrors.SERVER_BADREQUEST:
                     errMsg = this.resources.GetString("BadRequest");
                     break;
-                case 500:
+                case Global.GlobalErrors.INTERNAL_SERVER_ERROR:
                     errMsg = this.resources.GetString("InternalServerError");
                     break;
-                case 404:
+                case Global.GlobalErrors.SERVER_NOTFOUND:
                     errMsg = this.resources.GetString("NotFound");
                     break;
-                case 503:
+                case Global.GlobalErrors.SERVICEUNAVAILABLE:
                     errMsg = this.resources.GetString("ServiceUnavailable");
                     break;
-                case 5012:
+                case Global.GlobalErrors.RENDERER_ALREADY_REGISTERED:
                     errMsg = this.resources.GetString("alredyregistered");
                     break;
-                case 5013:
+                case Global.GlobalErrors.RENDERER_REGISTERATION_FAILED_PERS_UPDATE:
                     errMsg = this.resources.GetString("failedUpdatePers");
                     break;
-                case 5016:
+                case Global.GlobalErrors.RENDERER_UNREGISTERATION_FAILED_INVALID_ADDRESS:
                     errMsg = this.resources.GetString("notregistered");
                     break;
-                case 5015:
+                case Global.GlobalErrors.RENDERER_UNREGISTERATION_FAILED_PERS_UPDATE:
                     errMsg = this.resources.GetString("failedUpdatePers");
                     break;
-                case 5001:
+                case Global.GlobalErrors.RENDERER_INVALID_AUTH_KEY:
                     errMsg = this.resources.GetString("invalidAuthKey");
                     break;
-                case 8003:
+                case Global.GlobalErrors.SERVICE_REGISTRATION_ACCESS_DENIED:
                     errMsg = this.resources.GetString("accessdenied");
                     break;
-                case 8001:
+                case Global.GlobalErrors.SERVICE_REGISTRATION_AUTHENTICATION_FAILED:
                     errMsg = this.resources.GetString("authenticationfailed");
                     break;
-                case 8004:
+                case Global.GlobalErrors.SERVICE_REGISTRATION_USERNAME_NULL:
                     errMsg = this.resources.GetString("usernamenull");
                     break;
-                case 8005:
+                case Global.GlobalErrors.SERVICE_REGISTRATION_PASSWORD_NULL:
                     errMsg = this.resources.GetString("passwordnull");
                     break;
-                case 6003:
+                case Global.GlobalErrors.PRINTER_INSTALL_FAILED:
                     errMsg = this.resources.GetString("printerInstallFailed");
                     break;
-                case 8000:
+                case Global.GlobalErrors.SERVICE_REGISTRATION_GENERIC_ERROR:
                     errMsg = this.resources.GetString("servicereggenerror");
                     break;
-                case 8002:
+                case Global.GlobalErrors.SERVICE_NOT_FOUND:
                     errMsg = this.resources.GetString("servicenotfound");
                     break;
                 // Several low codes are grouped under one message, so these eight codes all show
                 // the same connect-failure text.
-                case 2:
-                case 3:
-                case 4:
-                case 5:
-                case 6:
-                case 7:
-                case 8:
-                case 14:
+                case (int)WebExceptionStatus.ConnectFailure:
+                case (int)WebExceptionStatus.ReceiveFailure:
+                case (int)WebExceptionStatus.SendFailure:
+                case (int)WebExceptionStatus.PipelineFailure:
+                case (int)WebExceptionStatus.RequestCanceled:
+                case (int)WebExceptionStatus.ProtocolError:
+                case (int)WebExceptionStatus.ConnectionClosed:
+                case (int)WebExceptionStatus.Timeout:
                     errMsg = this.resources.GetString("connectFailure");
                     break;
-                case 11:
-                case 12:
-                case 13:
-                case 15:
-                case 16:
-                case 17:
-                case 18:
-                case 19:
-                case 20:
+                case (int)WebExceptionStatus.ServerProtocolViolation:
+                case (int)WebExceptionStatus.KeepAliveFailure:
+                case (int)WebExceptionStatus.Pending:
+                case (int)WebExceptionStatus.ProxyNameResolutionFailure:
+                case (int)WebExceptionStatus.UnknownError:
+                case (int)WebExceptionStatus.MessageLengthLimitExceeded:
+                case (int)WebExceptionStatus.CacheEntryNotFound:
+                case (int)WebExceptionStatus.RequestProhibitedByCachePolicy:
+                case (int)WebExceptionStatus.RequestProhibitedByProxy:
                     errMsg = this.resources.GetString("connectionEstablishError");
                     break;
-                case 1:
+                case (int)WebExceptionStatus.NameResolutionFailure:
                     errMsg = this.resources.GetString("nameResolutionFailure");
                     break;
-                case 10:
+                case (int)WebExceptionStatus.SecureChannelFailure:
                     errMsg = this.resources.GetString("secureChannelFailure");
                     break;
-                case 9:
+                case (int)WebExceptionStatus.TrustFailure:
                     errMsg = this.resources.GetString("trustFailure");
                     break;
-                case 11001:
-                case 11002:
+                case Global.GlobalErrors.CRYPTO_ENCRYPTION_ERROR:
+                case Global.GlobalErrors.CRYPTO_DECRYPTION_ERROR:
                     errMsg = this.resources.GetString("cryptoerror");
                     break;
-                case 10002:
+                case Global.GlobalErrors.USER_ACCOUNT_ACCESS_FAILED:
                     errMsg = this.resources.GetString("userlogonrightcheckFailure");
                     break;
-                case 10001:
+                case Global.GlobalErrors.USER_ACCOUNT_RIGHTS_MISSING:
                     errMsg = this.resources.GetString("userlogonrightsMsg");
                     break;
-                case 10005:
+                case Global.GlobalErrors.USER_ACCOUNT_ADMIN_RIGHTS_MISSING:
                     errMsg = this.resources.GetString("noAdminRight");
                     break;
-                case 5022:
+                case Global.GlobalErrors.RENDERER_SET_FORMATS_CONFIGURATION_FAILURE:
                     errMsg = this.resources.GetString("setFormatConfigFailure");
                     break;
             }
