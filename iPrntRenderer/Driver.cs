@@ -65,7 +65,7 @@ namespace iPrntRenderer
 
         public void TryAndLock()
         {
-            DriverAREvent.WaitOne(1200000);
+            DriverAREvent.WaitOne(Global.TimeConsts.DRIVERS_PRINTERS_TIMEOUT);
         }
 
         public void Release()
@@ -116,8 +116,7 @@ namespace iPrntRenderer
                     if (DriverURIList[iReferenceCount].DriverURI == driverURI)
                     {
                         DriverRepositryRef reference = DriverURIList[iReferenceCount];
-                        int countVariable = --reference.PACount;
-                        if (countVariable != 0)
+                        if (--reference.PACount != 0)
                             break;
                         else
                         {
@@ -147,8 +146,7 @@ namespace iPrntRenderer
                 if (DriverURIList[iReferenceCount].DriverURI == oldDriverURI)
                 {
                     DriverRepositryRef reference = DriverURIList[iReferenceCount];
-                    int countVariable = --reference.PACount;
-                    if (countVariable != 0)
+                    if (--reference.PACount != 0)
                         break;
                     else
                     {

@@ -43,7 +43,7 @@ namespace iPrntRenderer
                     {
                         log.Error("checkAndSetDefault : Default  Driver is also  not installed. Installing the default Printer ");
                         if (!defaultDriverObj.installPrinterDriver(defaultDriverURI))
-                            return 6007;
+                            return Global.GlobalErrors.PRINTER_NOT_INSTALLED;
                     }
                 }
 
@@ -61,14 +61,14 @@ namespace iPrntRenderer
                 else
                 {
                     log.Error("checkAndSetDefault : failed to set default printer.");
-                    return 6001;
+                    return Global.GlobalErrors.PRINTER_DEFAULT_SET_FAILED;
                 }
             }
             catch (Exception ex)
             {
                 MyException.DumpException(ex);
             }
-            return 6000;
+            return Global.GlobalErrors.PRINTER_GENERIC_ERROR;
         }
         /// <summary>
         /// This method uninstall the local printer 
@@ -134,30 +134,30 @@ namespace iPrntRenderer
             portData.dwSNMPEnabled = 1;
             portData.dwSNMPDevIndex = 1;
             uint needed;
-            uint QueryangOutput;
+            uint xcvStatus;
             uint portDataSize = (uint)Marshal.SizeOf(portData);
             portData.cbSize = portDataSize;
             IntPtr queryPtr = Marshal.AllocHGlobal((int)portDataSize);
-            IntPtr QueryangOutPut = Marshal.AllocHGlobal((int)portDataSize);
+            IntPtr outputData = Marshal.AllocHGlobal((int)portDataSize);
             Marshal.StructureToPtr(portData, queryPtr, true);
             try
             {
-                bool success = XcvData(hPrinter, "AddPort", queryPtr, portDataSize, QueryangOutPut, portDataSize, out needed, out QueryangOutput);
+                bool success = XcvData(hPrinter, "AddPort", queryPtr, portDataSize, outputData, portDataSize, out needed, out xcvStatus);
                 if (success)
                 {
-                    if (QueryangOutput == 0)
+                    if (xcvStatus == 0)
                     {
                         log.Info("addTCPMONPort : TCP port added successfully for " + IPAddress);
                     }
                     else
-                        if (QueryangOutput == 0xb7)
+                        if (xcvStatus == 0xb7)
                         {
                             log.Info("addTCPMONPort : port already exists" + IPAddress);
                         }
                         else
                         {
 
-                            throw new MyException.ConfigurationException("addTCPMONPort : Failed to add TCP port for  " + IPAddress + " Error code : " + QueryangOutput);
+                            throw new MyException.ConfigurationException("addTCPMONPort : Failed to add TCP port for  " + IPAddress + " Error code : " + xcvStatus);
                         }
                 }
                 else
@@ -174,7 +174,7 @@ namespace iPrntRenderer
             {
                 ClosePrinter(hPrinter);
                 Marshal.FreeHGlobal(queryPtr);
-                Marshal.FreeHGlobal(QueryangOutPut);
+                Marshal.FreeHGlobal(outputData);
             }
 
         }
@@ -197,25 +197,25 @@ namespace iPrntRenderer
             IntPtr ptrLocalPort = Marshal.AllocHGlobal((int)localPortSize);
             Marshal.Copy(portName.ToCharArray(), 0, ptrLocalPort, portName.Length);
             uint needed;
-            uint QueryangOutput;
+            uint xcvStatus;
 
             try
             {
-                bool success = XcvData(hPrinter, "AddPort", ptrLocalPort, localPortSize, IntPtr.Zero, 0, out needed, out QueryangOutput);
+                bool success = XcvData(hPrinter, "AddPort", ptrLocalPort, localPortSize, IntPtr.Zero, 0, out needed, out xcvStatus);
                 if (success)
                 {
-                    if (QueryangOutput == 0)
+                    if (xcvStatus == 0)
                     {
                         log.Info("AddLocalPort : local port added successfully for " + portName);
                     }
                     else
-                        if (QueryangOutput == 0xb7)
+                        if (xcvStatus == 0xb7)
                         {
                             log.Info("AddLocalPort : port already exists " + portName);
                         }
                         else
                         {
-                            throw new MyException.ConfigurationException("AddLocalPort : Failed to add local port for  " + portName + " Error code : " + QueryangOutput);
+                            throw new MyException.ConfigurationException("AddLocalPort : Failed to add local port for  " + portName + " Error code : " + xcvStatus);
                         }
                 }
                 else
@@ -233,7 +233,7 @@ namespace iPrntRenderer
                 ClosePrinter(hPrinter);
                 Marshal.FreeHGlobal(ptrLocalPort);
             }
-            return (int)QueryangOutput;
+            return (int)xcvStatus;
         }
 
 
@@ -254,22 +254,22 @@ namespace iPrntRenderer
             prIP.psztPortName = Global.PORT_ABBREVATION + IPAddress;
             prIP.dwVersion = 1; //as per api docs
             prIP.dwReserved = 0; //must be 0 as per doc
-            uint QuerysZ = (uint)Marshal.SizeOf(prIP);
-            IntPtr queryPtr = Marshal.AllocHGlobal((int)QuerysZ);
+            uint querySize = (uint)Marshal.SizeOf(prIP);
+            IntPtr queryPtr = Marshal.AllocHGlobal((int)querySize);
             Marshal.StructureToPtr(prIP, queryPtr, true);
             uint needed;
-            uint QueryangOutput;
+            uint xcvStatus;
             try
             {
-                bool success = XcvData(hPrinter, "DeletePort", queryPtr, QuerysZ, IntPtr.Zero, 0, out needed, out QueryangOutput);
+                bool success = XcvData(hPrinter, "DeletePort", queryPtr, querySize, IntPtr.Zero, 0, out needed, out xcvStatus);
                 if (success)
                 {
-                    if (QueryangOutput == 0)
+                    if (xcvStatus == 0)
                     {
                         log.Info("removeTCPMONPort : TCP port deleted successfully for " + IPAddress);
                     }
                 }
-                else if (QueryangOutput == 1796 || QueryangOutput == 2)
+                else if (xcvStatus == 1796 || xcvStatus == 2)
                 {
                     log.Info("removeTCPMONPort : port not there." + IPAddress);
                 }
@@ -308,23 +308,23 @@ namespace iPrntRenderer
             uint localPortSize = (uint)portName.Length * 2;
             IntPtr ptrLocalPort = Marshal.AllocHGlobal((int)localPortSize);
             Marshal.Copy(portName.ToCharArray(), 0, ptrLocalPort, portName.Length); uint needed;
-            uint QueryangOutput;
+            uint xcvStatus;
             try
             {
-                bool success = XcvData(hPrinter, "DeletePort", ptrLocalPort, localPortSize, IntPtr.Zero, 0, out needed, out QueryangOutput);
+                bool success = XcvData(hPrinter, "DeletePort", ptrLocalPort, localPortSize, IntPtr.Zero, 0, out needed, out xcvStatus);
                 if (success)
                 {
-                    if (QueryangOutput == 0)
+                    if (xcvStatus == 0)
                     {
                         log.Info("RemoveLocalPort : local port deleted successfully for " + portName);
                     }
                     else
                     {
-                        string ErrorMesg = "RemoveLocalPort : Failed to delete local port for  " + portName + " Error code : " + QueryangOutput;
+                        string ErrorMesg = "RemoveLocalPort : Failed to delete local port for  " + portName + " Error code : " + xcvStatus;
                         log.Warn(ErrorMesg);
                     }
                 }
-                else if (QueryangOutput == 1796 || QueryangOutput == 2)
+                else if (xcvStatus == 1796 || xcvStatus == 2)
                 {
                     log.Info("removeTCPMONPort : port not there." + portName);
                 }
@@ -377,7 +377,7 @@ namespace iPrntRenderer
                         {
                             if (printui != null)
                             {
-                                if (printui.WaitForExit(420000))
+                                if (printui.WaitForExit(Global.TimeConsts.DRIVER_INSTALL_TIMEOUT))
                                 {
                                     if (PrinterUtil.isPrinterInstalled(printerName))
                                     {
@@ -441,7 +441,7 @@ namespace iPrntRenderer
         {
             foreach (string printer in PrinterSettings.InstalledPrinters)
             {
-                if (((string)printer) == printerName)
+                if (printer == printerName)
                 {
                     log.Info("checkAndSetDefault : found our printer");
                     return true;
