@@ -186,8 +186,8 @@ namespace iPrntRenderer
             sourceMobileServer = proxyJobIn.sourceMobileServer;
             errorCode = proxyJobIn.errorCode;
             errorDesc = proxyJobIn.errorDesc;
-            submitRetryCountLeft = 5;
-            conversionRetryCountLeft = 1;            
+            submitRetryCountLeft = Global.MAX_SUBMIT_RETRY_COUNT;
+            conversionRetryCountLeft = Global.MAX_CONVERSION_RETRY_COUNT;            
         }
         public void PreProcessing()
         {

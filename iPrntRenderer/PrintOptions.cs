@@ -21,7 +21,7 @@ namespace iPrntRenderer
             mediaType = MediaType.LETTER;
             duplex = false;
             copies = 1;
-            pageRange = "all";
+            pageRange = Global.OptionsConsts.PAGERANGE_ALL;
             printMailBody = true;
             landscapeMode = false;
             convet2Pdf = false;

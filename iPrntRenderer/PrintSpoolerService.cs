@@ -27,7 +27,7 @@ namespace iPrntRenderer
         {
             this.SpoolerAREvent = new AutoResetEvent(true);
             
-            this.sc = new ServiceController("spooler");
+            this.sc = new ServiceController(Global.PRINT_SPOOLER_SERVICE);
         }
 
         private static readonly PrintSpoolerService _instance = new PrintSpoolerService();
@@ -43,7 +43,7 @@ namespace iPrntRenderer
         //*********************************************CODE FOR SERIALIZED ACCESS TO THE PRINTER ATTRIBUTES*****************************************
         public void TryAndLock()
         {
-            this.SpoolerAREvent.WaitOne(20*60*1000);
+            this.SpoolerAREvent.WaitOne(Global.TimeConsts.DRIVERS_PRINTERS_TIMEOUT);
         }
 
         public void Release()

@@ -106,7 +106,7 @@ namespace iPrntRenderer
             
             if (rendererObj.serviceConfigured)
             {
-                String conFile = Global.DIR_LOC + "conf\\iPrintRenderer.conf";
+                String conFile = Global.DIR_LOC + Global.confDir + Global.confFileName;
                 conf.load(conFile);
                 rendererObj.StartRenderer();
             }
@@ -427,14 +427,14 @@ namespace iPrntRenderer
             // Assigning to rendererObj, this will be stored in the persistent data
             try
             {
-                int len1 = certSubject.IndexOf("CN=") + 3; // Start of Subject Name
-                int len2 = certSubject.IndexOf(",", len1); // End of Subject Name. -1 if no more Object.
+                int nameStart = certSubject.IndexOf("CN=") + 3; // Start of Subject Name
+                int nameEnd = certSubject.IndexOf(",", nameStart); // End of Subject Name. -1 if no more Object.
 
-                if (len2 == -1)
+                if (nameEnd == -1)
                 {
-                    len2 = certSubject.Length;
+                    nameEnd = certSubject.Length;
                 }
-                certSubject = certSubject.Substring(len1, len2 - len1);
+                certSubject = certSubject.Substring(nameStart, nameEnd - nameStart);
                 
                 // Assigned to the rendererObj.
                 rendererObj.serverCertificateSubject = certSubject;
