@@ -35,7 +35,7 @@ namespace iPrint_Rendering_Service
         /// server.
         /// </summary>
         private static IRendererLog log = RendererLogManager.GetLogger(typeof(RenderingService));
-        private static Renderer rendererdll = Renderer.Instance;
+        private static Renderer renderer = Renderer.Instance;
         private static ConfigProperties conf = ConfigProperties.Instance;
         private static IPrintRendRestServer iPrintRestServer = IPrintRendRestServer.Instance;
 
@@ -95,7 +95,7 @@ namespace iPrint_Rendering_Service
             // service still reports itself as started below.
             if (ServiceUtil.VerifyServiceRunsUserAccount(Global.RenderingServiceName))
             {
-                rendererdll.serviceConfigured = true;
+                renderer.serviceConfigured = true;
                 CreateRenderer();
                 iPrintRestServer.Start();
             }
@@ -194,13 +194,13 @@ namespace iPrint_Rendering_Service
         }
         protected void CreateRenderer()
         {
-            rendererdll.StartRenderer();
+            renderer.StartRenderer();
             
             TraceService("Job manager is created.");
         }
         protected void DestroyRenderer()
         {
-            rendererdll.StopRenderer();
+            renderer.StopRenderer();
             TraceService("Renderer is destroyed successfully");
         }
 

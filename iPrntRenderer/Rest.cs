@@ -152,7 +152,7 @@ namespace iPrntRenderer
         }
 
         /// <summary>
-        /// Takes the next job of the server and saves its file as Global.DIR_LOC + "jobs\\" + docName.
+        /// Takes the next job of the server and saves its file as Global.DIR_LOC + Global.jobsDir + docName.
         /// </summary>
         public bool GetNextJob(PairedMobileServer pairedServer, ref JobPart job)
         {
@@ -169,7 +169,7 @@ namespace iPrntRenderer
             if (rc != Global.GlobalErrors.SUCCESS_OK)
                 return false;
 
-            File.WriteAllBytes(Global.DIR_LOC + "jobs\\" + proxyJob.docName, jobFile);
+            File.WriteAllBytes(Global.DIR_LOC + Global.jobsDir + proxyJob.docName, jobFile);
             job.setJobFromProxyJob(proxyJob);
             job.sourceMobileServer = pairedServer.ServerDNS;
             return true;
