@@ -144,7 +144,7 @@ namespace iPrint_Rendering_Service
 
             // Plain string concatenation, so Global.DIR_LOC must end with a path separator for
             // this path and the conf and log paths below to resolve.
-            string confPath = Global.DIR_LOC + Global.confDir + Global.confFileName;
+            string confPath = Global.appConfigFile;
             conf.load(confPath);
         }
         /// <summary>

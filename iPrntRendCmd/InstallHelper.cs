@@ -23,7 +23,7 @@ namespace iPrntRendCmd
             InitializeComponent();
 
             ConfigProperties configProps = ConfigProperties.Instance;
-            configProps.load(Global.DIR_LOC + Global.confDir + Global.confFileName);
+            configProps.load(Global.appConfigFile);
 
             resources = new System.Resources.ResourceManager(typeof(iPrntRendResources.Properties.Resources));
         }

@@ -24,7 +24,7 @@ class iPrntRendConsoleAppMain
 	else 
       {
 		ConfigProperties config = ConfigProperties.Instance;
-		config.load(Global.DIR_LOC + Global.confDir + Global.confFileName);
+		config.load(Global.appConfigFile);
 	  log.Debug("Console App Main(): Testing logging infrastructure");
 	  exitVal = cApp.ProcessArguments(args);
 	  if (exitVal == -1)

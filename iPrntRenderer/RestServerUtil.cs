@@ -106,7 +106,7 @@ namespace iPrntRenderer
             
             if (rendererObj.serviceConfigured)
             {
-                String conFile = Global.DIR_LOC + Global.confDir + Global.confFileName;
+                String conFile = Global.appConfigFile;
                 conf.load(conFile);
                 rendererObj.StartRenderer();
             }
